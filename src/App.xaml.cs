@@ -125,8 +125,8 @@ public partial class App : System.Windows.Application
         // The panel is queued on the dispatcher instead of being shown inside the tray callback.
         _tray.MenuRequested += (_, _) => Dispatcher.BeginInvoke(() => _panel.ShowNearTray());
         _tray.Show(TrayStatus.Idle, "clipboard-elrato");
-        _model.TrayStateChanged += (_, state) => _tray.Show(state.status, state.tooltip);
-        _model.NotificationRequested += (_, notice) => _tray.Notify(notice.title, notice.text);
+        _model.TrayStateChanged += (_, state) => _tray.Show(state.Status, state.Title);
+        _model.NotificationRequested += (_, notice) => _tray.Notify(notice.Title, notice.Body);
         _services.ClipboardChanged += OnClipboardChanged;
 
         // 연결 상태는 5초마다 확인한다.

@@ -86,12 +86,12 @@ public sealed class AppServices : IDisposable
             Store,
             new ClipboardElrato.Core.Bluetooth.BluetoothLinkOptions
             {
-                Enabled = () => Settings.Transport is ClipboardTransport.Bluetooth or ClipboardTransport.Auto,
+                Enabled = () => Settings.Transport is ClipboardTransport.Bluetooth or ClipboardTransport.Automatic,
             }));
         Router = new ClipboardRouter(
             lanLink,
             bluetoothLink,
-            transport: () => Settings.Transport);
+            chosen: () => Settings.Transport);
         // Listening starts last, once every service the handlers may reach has been built.
         _clipboardHost.StartListening();
     }

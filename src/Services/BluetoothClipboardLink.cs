@@ -6,7 +6,11 @@ namespace ClipboardElrato.App.Services;
 /// <summary>
 /// The router's view of the Bluetooth link to the phone.
 /// </summary>
-public interface IBluetoothClipboardLink : IClipboardLink, IAsyncDisposable { }
+public interface IBluetoothClipboardLink : IClipboardLink, IAsyncDisposable
+{
+    Task<BluetoothLinkStatus> CheckAsync(CancellationToken cancellationToken = default);
+    Task<bool> DisconnectAsync(CancellationToken cancellationToken = default);
+}
 
 /// <summary>
 /// Thin adapter: BluetoothLink already has exactly these signatures, this just

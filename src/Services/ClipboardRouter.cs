@@ -166,3 +166,6 @@ public sealed class AutomaticSendSchedule
         _delay = TimeSpan.Zero;
     }
 }
+
+/// <summary>How one automatic send ended.</summary>
+public enum AutomaticSendOutcome { Idle, Cancelled, Held, Abandoned, Ignored, Locked, Sent, Refused, Failed, GaveUp, Unconfirmed }

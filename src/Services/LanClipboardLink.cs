@@ -6,6 +6,26 @@ using ClipboardElrato.Core.Bridge;
 
 namespace ClipboardElrato.App.Services;
 
+/// <summary>The clipboard exchange that every link to the phone offers.</summary>
+public interface IClipboardLink
+{
+    Task<bool> CheckDeviceAsync(CancellationToken cancellationToken = default);
+    Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken = default);
+    Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken = default);
+    Task<ReceiveResult> ReceiveClipboardAsync(
+        Func<string, CancellationToken, Task> writeText,
+        Func<byte[], CancellationToken, Task> writeImage,
+        CancellationToken cancellationToken = default);
+}
+
+/// <summary>The Wi-Fi link, which alone also carries capabilities, the hotspot probe and the plan.</summary>
+public interface ILanClipboardLink : IClipboardLink
+{
+    Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken = default);
+    Task<bool> IsPairedPhoneAtAsync(string host, CancellationToken cancellationToken = default);
+    Task<PhonePlanAnswer> AskPlanAsync(CancellationToken cancellationToken = default);
+}
+
 /// <summary>
 /// Presents the existing LAN exchange through the common link shape.
 /// <para>It adds no clipboard behavior of its own.</para>

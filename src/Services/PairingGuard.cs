@@ -201,3 +201,6 @@ public sealed class TransferEpochs
         return old;
     }
 }
+
+/// <summary>What a transfer ticket is for.</summary>
+public enum TransferKind { Check, ManualSend, ManualReceive, Report, AutomaticReceive, AutomaticSend }

@@ -2,6 +2,15 @@ using ClipboardElrato.Core.Bridge;
 
 namespace ClipboardElrato.App.ViewModels;
 
+/// <summary>기기와 주고받는 파일.</summary>
+public interface IPhoneFiles
+{
+    Task<IReadOnlyList<PhoneFileOffer>> OffersAsync(CancellationToken cancellationToken);
+    Task<FileReceived?> ReceiveAsync(string id, string folder, IProgress<long> progress, CancellationToken cancellationToken);
+    Task DeclineAsync(string id, CancellationToken cancellationToken);
+    Task<FileSent> SendAsync(string path, IProgress<long> progress, CancellationToken cancellationToken);
+}
+
 /// <summary>
 /// <see cref="IPhoneFiles"/>를 실제 다리(<see cref="ClipboardBridge"/>)에 잇는다.
 /// </summary>
@@ -12,7 +21,7 @@ public sealed class BridgePhoneFiles(ClipboardBridge bridge) : IPhoneFiles
         bridge.FileOffersAsync(cancellationToken);
 
     /// <summary>파일 하나를 폴더에 받는다.</summary>
-    public Task<FileReceived> ReceiveAsync(
+    public Task<FileReceived?> ReceiveAsync(
         string id, string folder, IProgress<long> progress, CancellationToken cancellationToken) =>
         bridge.ReceiveFileAsync(id, folder, new Progress<long>(progress.Report), cancellationToken);
 

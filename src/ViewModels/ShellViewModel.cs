@@ -618,7 +618,7 @@ public sealed class ShellViewModel : Observable
     public bool TransportIsWiFi
     {
         get => !IsBluetoothChosen;
-        set { if (value) SelectTransport(ClipboardTransport.WiFi); }
+        set { if (value) SelectTransport(ClipboardTransport.Wifi); }
     }
 
     public bool TransportIsBluetooth
@@ -664,7 +664,7 @@ public sealed class ShellViewModel : Observable
         _connection = ConnectionState.Checking;
         _lastCheck = null;
         _services.Watchdog.RequestImmediateCheck();
-        if (transport == ClipboardTransport.WiFi)
+        if (transport == ClipboardTransport.Wifi)
             _services.Router.InterruptBluetoothAsync();
         else
             _ = RefreshBluetoothReportAsync();
@@ -2436,3 +2436,6 @@ public sealed class ShellViewModel : Observable
     private static string Line(string comparison, int skip) =>
         string.Join(' ', comparison.Split(' ').Skip(skip).Take(4));
 }
+
+/// <summary>창의 탭.</summary>
+public enum ShellTab { Connection, Settings, Information }

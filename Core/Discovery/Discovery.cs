@@ -1,0 +1,44 @@
+using System.Diagnostics.CodeAnalysis;
+using ClipboardElrato.Core.Transport;
+
+namespace ClipboardElrato.Core.Discovery;
+
+/// <summary>Finds phones that advertise themselves on the local network.</summary>
+public interface IPhoneDiscovery
+{
+    Task<IReadOnlyList<AdvertisedPhone>> BrowseAsync(TimeSpan duration, CancellationToken cancellationToken = default);
+}
+
+/// <summary>One phone as advertised: its id, name, fingerprint and addresses.</summary>
+public sealed record AdvertisedPhone(string DeviceId, string Name, string Fingerprint, IReadOnlyList<DiscoveryEndpoint> Endpoints);
+
+/// <summary>A host and port to reach.</summary>
+public sealed record DiscoveryEndpoint(string Host, int Port);
+
+public static class DiscoveryAdvertisement
+{
+    /// <summary>True for the 8-4-4-4-12 lowercase form that <see cref="Guid.ToString()"/> writes.</summary>
+    public static bool IsCanonicalUuid(string? value) => throw new NotImplementedException();
+}
+
+/// <summary>An address typed by hand: <c>host</c> or <c>host:port</c>.</summary>
+public static class ManualEndpointEntry
+{
+    public const int DefaultPort = 48620;
+
+    public static bool TryParse(string? text, [NotNullWhen(true)] out DiscoveryEndpoint? endpoint, out string? failure, AddressPolicy policy)
+        => throw new NotImplementedException();
+}
+
+public enum PhoneBootstrapStatus { NotFound, Found, AmbiguousDevices, FingerprintMismatch, CertificateUnavailable, Failed }
+
+public sealed record PhoneBootstrapResult(PhoneBootstrapStatus Status, TransportEndpoint? Endpoint = null,
+    IReadOnlyList<AdvertisedPhone>? Candidates = null, string? FailureCode = null);
+
+/// <summary>Turns browse results into one endpoint to pin, only when the answer is unanimous.</summary>
+public static class PhoneBootstrap
+{
+    public static Task<PhoneBootstrapResult> ResolveAsync(IReadOnlyList<AdvertisedPhone> phones,
+        Func<string, int, CancellationToken, Task<string>> readFingerprint, CancellationToken cancellationToken = default)
+        => throw new NotImplementedException();
+}
