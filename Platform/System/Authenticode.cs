@@ -35,7 +35,7 @@ public static class Authenticode
     public static SignatureVerdict Check(string path, string expected, bool requireTrustedChain)
     {
         IntPtr name = Marshal.StringToHGlobalUni(path);
-        IntPtr file = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfo>());
+        IntPtr file = Marshal.AllocHGlobal(Marshal.SizeOf<TrustFile>());
         var data = new TrustData
         {
             Size = (uint)Marshal.SizeOf<TrustData>(),
@@ -48,7 +48,7 @@ public static class Authenticode
         Guid action = GenericVerifyV2;
         try
         {
-            Marshal.StructureToPtr(new FileInfo { Size = (uint)Marshal.SizeOf<FileInfo>(), Path = name }, file, false);
+            Marshal.StructureToPtr(new TrustFile { Size = (uint)Marshal.SizeOf<TrustFile>(), Path = name }, file, false);
             int status = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
             if (status is NoSignature or SubjectFormUnknown or ProviderUnknown)
                 return SignatureVerdict.Unsigned;
@@ -57,7 +57,8 @@ public static class Authenticode
                 return chainOnly ? SignatureVerdict.Untrusted : SignatureVerdict.Invalid;
 
             // The signer's certificate as WinVerifyTrust read it: CRYPT_PROVIDER_CERT.pCert.
-            IntPtr signer = WTHelperGetProvSignerFromChain(WTHelperProvDataFromStateData(data.State), 0, false, 0);
+            IntPtr provider = data.State == IntPtr.Zero ? IntPtr.Zero : WTHelperProvDataFromStateData(data.State);
+            IntPtr signer = provider == IntPtr.Zero ? IntPtr.Zero : WTHelperGetProvSignerFromChain(provider, 0, false, 0);
             IntPtr providerCert = signer == IntPtr.Zero ? IntPtr.Zero : WTHelperGetProvCertFromChain(signer, 0);
             if (providerCert == IntPtr.Zero)
                 return SignatureVerdict.Invalid;
@@ -88,7 +89,7 @@ public static class Authenticode
 
     // WINTRUST_FILE_INFO
     [StructLayout(LayoutKind.Sequential)]
-    private struct FileInfo
+    private struct TrustFile
     {
         public uint Size;
         public IntPtr Path;
