@@ -1,3 +1,6 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
 namespace ClipboardElrato.Platform.System;
 
 public enum ClipboardTransport { Wifi, Bluetooth, Automatic }
@@ -25,6 +28,65 @@ public sealed record AppSettings
 /// <summary>Reads and writes settings.json in the storage folder.</summary>
 public sealed class AppSettingsStore(string? storageDirectory)
 {
-    public AppSettings Load() => throw new global::System.NotImplementedException();
-    public void Save(AppSettings settings) => throw new global::System.NotImplementedException();
+    private readonly string _path = JsonFile.In(storageDirectory, "settings.json");
+
+    /// <summary>The saved settings; defaults when the file is missing or broken.</summary>
+    public AppSettings Load() => JsonFile.Read<AppSettings>(_path) ?? new AppSettings();
+
+    public void Save(AppSettings settings)
+    {
+        try
+        {
+            JsonFile.Write(_path, settings);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // Called from setters: a choice that cannot be written still holds for this run.
+        }
+    }
+}
+
+/// <summary>The JSON files in the storage folder (default %LOCALAPPDATA%\clipboard-elrato).</summary>
+internal static class JsonFile
+{
+    // Enums as names; a missing or null value where the type has none makes the file broken.
+    private static readonly JsonSerializerOptions Options = new()
+    {
+        WriteIndented = true,
+        RespectNullableAnnotations = true,
+        RespectRequiredConstructorParameters = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    public static string In(string? directory, string name) => Path.Combine(
+        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clipboard-elrato"),
+        name);
+
+    /// <summary>The file's value, or null when it is missing, unreadable or broken.</summary>
+    public static T? Read<T>(string path) where T : class
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Writes beside the file and then replaces it, so a crash leaves the old or the new file whole.</summary>
+    public static void Write<T>(string path, T value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        string temporary = path + ".tmp";
+        File.WriteAllText(temporary, JsonSerializer.Serialize(value, Options));
+        File.Move(temporary, path, overwrite: true);
+    }
+
+    public static void Delete(string path)
+    {
+        if (File.Exists(path))
+            File.Delete(path);
+    }
 }
