@@ -38,7 +38,31 @@ public sealed record PhoneBootstrapResult(PhoneBootstrapStatus Status, Transport
 /// <summary>Turns browse results into one endpoint to pin, only when the answer is unanimous.</summary>
 public static class PhoneBootstrap
 {
-    public static Task<PhoneBootstrapResult> ResolveAsync(IReadOnlyList<AdvertisedPhone> phones,
+    public static async Task<PhoneBootstrapResult> ResolveAsync(IReadOnlyList<AdvertisedPhone> phones,
         Func<string, int, CancellationToken, Task<string>> readFingerprint, CancellationToken cancellationToken = default)
-        => throw new NotImplementedException();
+    {
+        if (phones.Count == 0)
+            return new(PhoneBootstrapStatus.NotFound);
+        if (phones.Select(phone => phone.DeviceId).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
+            return new(PhoneBootstrapStatus.AmbiguousDevices, Candidates: phones);
+        if (phones.Select(phone => Normalise(phone.Fingerprint)).Distinct().Count() > 1)
+            return new(PhoneBootstrapStatus.CertificateUnavailable);
+
+        var at = phones[0].Endpoints[0];
+        string read;
+        try
+        {
+            read = await readFingerprint(at.Host, at.Port, cancellationToken);
+        }
+        catch (TransportFailure failure)
+        {
+            return new(PhoneBootstrapStatus.Failed, FailureCode: failure.Code);
+        }
+        return Normalise(read) == Normalise(phones[0].Fingerprint)
+            ? new(PhoneBootstrapStatus.Found, new TransportEndpoint(at.Host, at.Port, read))
+            : new(PhoneBootstrapStatus.FingerprintMismatch);
+    }
+
+    private static string Normalise(string fingerprint) =>
+        new string(fingerprint.Where(char.IsAsciiLetterOrDigit).ToArray()).ToLowerInvariant();
 }

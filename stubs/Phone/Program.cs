@@ -8,6 +8,7 @@ for (int i = 0; i + 1 < args.Length; i++)
         port = int.Parse(args[i + 1]);
 }
 await using var phone = await PhoneStandIn.StartAsync(port);
+using var advertising = args.Contains("--advertise") ? phone.Advertise() : null;
 Console.WriteLine($"phone listening on https://127.0.0.1:{phone.Port}");
 Console.WriteLine($"fingerprint: {phone.Fingerprint}");
 Console.WriteLine($"connection number: {phone.ConnectionNumber}");
