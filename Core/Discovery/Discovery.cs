@@ -21,15 +21,6 @@ public static class DiscoveryAdvertisement
     public static bool IsCanonicalUuid(string? value) => throw new NotImplementedException();
 }
 
-/// <summary>An address typed by hand: <c>host</c> or <c>host:port</c>.</summary>
-public static class ManualEndpointEntry
-{
-    public const int DefaultPort = 48620;
-
-    public static bool TryParse(string? text, [NotNullWhen(true)] out DiscoveryEndpoint? endpoint, out string? failure, AddressPolicy policy)
-        => throw new NotImplementedException();
-}
-
 public enum PhoneBootstrapStatus { NotFound, Found, AmbiguousDevices, FingerprintMismatch, CertificateUnavailable, Failed }
 
 public sealed record PhoneBootstrapResult(PhoneBootstrapStatus Status, TransportEndpoint? Endpoint = null,
