@@ -86,7 +86,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
                 await stream(context);
                 return;
             }
-            var body = context.Request.ContentLength is > 0 || context.Request.ContentType is not null
+            var body = _calls.ContainsKey(name) && (context.Request.ContentLength is > 0 || context.Request.ContentType is not null)
                 ? await JsonSerializer.DeserializeAsync<JsonElement>(context.Request.Body)
                 : default;
             await context.Response.WriteAsJsonAsync(await CallAsync(name, body, token), WireJson.Options);

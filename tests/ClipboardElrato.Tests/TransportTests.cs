@@ -104,6 +104,7 @@ public class TransportTests
     [InlineData("169.254.3.4:1", "169.254.3.4", 1)]
     [InlineData("Phone.local:48620", "Phone.local", 48620)]
     [InlineData("fe80::1", "fe80::1", ManualEndpointEntry.DefaultPort)]
+    [InlineData("fe80::1:48621", "fe80::1", 48621)]
     [InlineData("[fd00::5]:7000", "fd00::5", 7000)]
     public void Typed_addresses_parse(string text, string host, int port)
     {
