@@ -1,4 +1,4 @@
-using System.Diagnostics.CodeAnalysis;
+using ClipboardElrato.Core.Security;
 using ClipboardElrato.Core.Transport;
 
 namespace ClipboardElrato.Core.Discovery;
@@ -36,7 +36,7 @@ public static class PhoneBootstrap
             return new(PhoneBootstrapStatus.NotFound);
         if (phones.Select(phone => phone.DeviceId).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
             return new(PhoneBootstrapStatus.AmbiguousDevices, Candidates: phones);
-        if (phones.Select(phone => Normalise(phone.Fingerprint)).Distinct().Count() > 1)
+        if (phones.Select(phone => CertificateFingerprint.Normalise(phone.Fingerprint)).Distinct().Count() > 1)
             return new(PhoneBootstrapStatus.CertificateUnavailable);
 
         var at = phones[0].Endpoints[0];
@@ -49,11 +49,8 @@ public static class PhoneBootstrap
         {
             return new(PhoneBootstrapStatus.Failed, FailureCode: failure.Code);
         }
-        return Normalise(read) == Normalise(phones[0].Fingerprint)
+        return CertificateFingerprint.Normalise(read) == CertificateFingerprint.Normalise(phones[0].Fingerprint)
             ? new(PhoneBootstrapStatus.Found, new TransportEndpoint(at.Host, at.Port, read))
             : new(PhoneBootstrapStatus.FingerprintMismatch);
     }
-
-    private static string Normalise(string fingerprint) =>
-        new string(fingerprint.Where(char.IsAsciiLetterOrDigit).ToArray()).ToLowerInvariant();
 }
