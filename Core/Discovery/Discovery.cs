@@ -18,7 +18,8 @@ public sealed record DiscoveryEndpoint(string Host, int Port);
 public static class DiscoveryAdvertisement
 {
     /// <summary>True for the 8-4-4-4-12 lowercase form that <see cref="Guid.ToString()"/> writes.</summary>
-    public static bool IsCanonicalUuid(string? value) => throw new NotImplementedException();
+    public static bool IsCanonicalUuid(string? value) =>
+        Guid.TryParseExact(value, "D", out var id) && id.ToString("D") == value;
 }
 
 /// <summary>An address typed by hand: <c>host</c> or <c>host:port</c>.</summary>
