@@ -1,3 +1,4 @@
+using System.Text.Json;
 using ClipboardElrato.Core.Bluetooth;
 using ClipboardElrato.Core.Discovery;
 using ClipboardElrato.Core.Pairing;
@@ -9,13 +10,124 @@ namespace ClipboardElrato.Core.Bridge;
 public sealed partial class ClipboardBridge(ITransport transport, IPairingStore store, IPhoneDiscovery discovery,
     Func<IReadOnlyList<string>>? gateways = null, Func<string, bool>? isLocalNetwork = null)
 {
-    public Task<bool> CheckDeviceAsync(CancellationToken cancellationToken) => throw new NotImplementedException();
-    public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken) => throw new NotImplementedException();
-    public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken) => throw new NotImplementedException();
-    public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
-        Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken) => throw new NotImplementedException();
-    public Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken)
-        => throw new NotImplementedException();
-    public Task<bool> IsPairedPhoneAtAsync(string host, CancellationToken cancellationToken) => throw new NotImplementedException();
-    public Task<PhonePlanAnswer> AskPlanAsync(CancellationToken cancellationToken) => throw new NotImplementedException();
+    /// <summary>How long a lost phone is looked for among advertised phones.</summary>
+    private static readonly TimeSpan BrowseTime = TimeSpan.FromSeconds(2);
+
+    /// <summary>The phone's error envelope as the caller sees it.</summary>
+    private static readonly Func<string, string, Exception> Refuse = (code, message) => new BridgeException(code, message);
+
+    /// <summary>True when the paired phone answers; else it is looked for at a new address, which is then saved.</summary>
+    public async Task<bool> CheckDeviceAsync(CancellationToken cancellationToken)
+    {
+        if (store.LoadPairing() is not { } device || store.LoadToken(device.GrantId) is not { } token)
+            return false;
+        if (await AnswersAsync(device, device.Endpoint, token, cancellationToken))
+            return true;
+        foreach (var endpoint in await ElsewhereAsync(device, cancellationToken))
+        {
+            if (!await AnswersAsync(device, endpoint, token, cancellationToken))
+                continue;
+            store.SavePairing(device with { Host = endpoint.Host, Port = endpoint.Port });
+            return true;
+        }
+        return false;
+    }
+
+    public async Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken)
+        => Disposition(await CallAsync<SendAnswer>("clipboard/send", new { Text = text }, cancellationToken));
+
+    public async Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken)
+        => Disposition(await CallAsync<SendAnswer>("clipboard/send", new { ImagePng = png.ToArray() }, cancellationToken));
+
+    /// <summary>Pulls the phone's item, writes it through the callbacks, then confirms it to the phone.</summary>
+    public async Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
+        Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken)
+    {
+        var clip = await CallAsync<Pulled>("clipboard/pull", null, cancellationToken);
+        if (clip.ClipId is null || (clip.ImagePng is null && string.IsNullOrEmpty(clip.Text)))
+            return new ReceiveResult("nothing_pending");
+        if (clip.ImagePng is { } png)
+            await writeImage(png, cancellationToken);
+        else
+            await writeText(clip.Text!, cancellationToken);
+        string status;
+        try
+        {
+            status = (await CallAsync<AckAnswer>("clipboard/ack", new { clip.ClipId }, cancellationToken)).Status;
+        }
+        catch (Exception exception) when (exception is BridgeException or TransportFailure)
+        {
+            // Written here, but the phone may still hold it as pending.
+            status = "clipboard_written_unconfirmed";
+        }
+        return new ReceiveResult(status, clip.ClipId, clip.ImagePng is null ? clip.Text! : "", clip.ImagePng);
+    }
+
+    /// <summary>Tells the phone what Bluetooth this PC offers.</summary>
+    public async Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken)
+    {
+        await CallAsync<JsonElement>("capabilities",
+            new { BleCentral = JsonNamingPolicy.SnakeCaseLower.ConvertName(bleCentral.ToString()) }, cancellationToken);
+        return CapabilityOutcome.Reported;
+    }
+
+    /// <summary>Whether <paramref name="host"/> (at the paired port) is the paired phone.</summary>
+    public Task<bool> IsPairedPhoneAtAsync(string host, CancellationToken cancellationToken)
+    {
+        var (device, token) = Paired();
+        return AnswersAsync(device, device.Endpoint with { Host = host }, token, cancellationToken);
+    }
+
+    public async Task<PhonePlanAnswer> AskPlanAsync(CancellationToken cancellationToken)
+        => new(PhonePlanStatus.Answered, await CallAsync<PhonePlan>("plan", null, cancellationToken));
+
+    /// <summary>The pairing and its token; NOT_PAIRED without them.</summary>
+    private (PairedDevice Device, string Token) Paired()
+    {
+        if (store.LoadPairing() is { } device && store.LoadToken(device.GrantId) is { } token)
+            return (device, token);
+        throw new BridgeException("NOT_PAIRED", "This computer is not paired with a phone.");
+    }
+
+    /// <summary>One JSON call to the paired phone; refusals come back as <see cref="BridgeException"/>.</summary>
+    private Task<T> CallAsync<T>(string name, object? body, CancellationToken cancellationToken)
+    {
+        var (device, token) = Paired();
+        return transport.CallAsync<T>(device.Endpoint, name, body, token, Refuse, cancellationToken);
+    }
+
+    /// <summary>Whether the phone at <paramref name="endpoint"/> is the paired one. No answer is false.</summary>
+    private async Task<bool> AnswersAsync(PairedDevice device, TransportEndpoint endpoint, string token, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var answer = await transport.CallAsync<DeviceAnswer>(endpoint, "device/check", null, token, Refuse, cancellationToken);
+            return answer.PhoneDeviceId == device.PhoneDeviceId;
+        }
+        catch (Exception exception) when (exception is BridgeException or TransportFailure)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Where else the paired phone may be: its advertisements, then the default gateways (its hotspot).</summary>
+    private async Task<List<TransportEndpoint>> ElsewhereAsync(PairedDevice device, CancellationToken cancellationToken)
+    {
+        IReadOnlyList<AdvertisedPhone> phones = [];
+        try { phones = await discovery.BrowseAsync(BrowseTime, cancellationToken); }
+        catch (Exception) when (!cancellationToken.IsCancellationRequested) { }
+        var found = phones
+            .Where(phone => phone.DeviceId == device.PhoneDeviceId && phone.Fingerprint == device.Fingerprint)
+            .SelectMany(phone => phone.Endpoints).Select(e => device.Endpoint with { Host = e.Host, Port = e.Port })
+            .Concat((gateways?.Invoke() ?? []).Select(host => device.Endpoint with { Host = host }));
+        return found.Where(e => e != device.Endpoint && (isLocalNetwork?.Invoke(e.Host) ?? true)).Distinct().ToList();
+    }
+
+    private static SendDisposition Disposition(SendAnswer answer)
+        => answer.Disposition == "locked" ? SendDisposition.Locked : SendDisposition.Delivered;
+
+    private sealed record DeviceAnswer(string PhoneDeviceId);
+    private sealed record SendAnswer(string Disposition);
+    private sealed record Pulled(string? ClipId, string? Text, byte[]? ImagePng);
+    private sealed record AckAnswer(string Status);
 }
