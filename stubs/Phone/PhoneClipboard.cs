@@ -27,10 +27,10 @@ public sealed partial class PhoneStandIn
             lock (_lock)
                 return Task.FromResult<object>(_clip is (string id, var text, var image) ? new { ClipId = id, Text = text, ImagePng = image } : new object());
         };
-        _calls["clipboard/ack"] = (body, _) => Task.FromResult(Confirm(Field(body, "clip_id")));
+        _calls["clipboard/ack"] = (body, _) => Task.FromResult(Confirm(PairingText(body, "clip_id")));
         _calls["capabilities"] = (body, _) =>
         {
-            lock (_lock) _bleCentral = Field(body, "ble_central");
+            lock (_lock) _bleCentral = PairingText(body, "ble_central");
             return Task.FromResult<object>(new { });
         };
         // The free plan: one computer.
@@ -90,7 +90,7 @@ public sealed partial class PhoneStandIn
     }
 
     /// <summary>The PC wrote clip <paramref name="id"/>; a newer copy stays pending.</summary>
-    private object Confirm(string? id)
+    private object Confirm(string id)
     {
         lock (_lock)
         {

@@ -1,0 +1,172 @@
+using System.Net;
+using System.Net.Sockets;
+using ClipboardElrato.App.Services;
+using ClipboardElrato.Core.Bluetooth;
+using ClipboardElrato.Core.Bridge;
+using ClipboardElrato.Core.Discovery;
+using ClipboardElrato.Core.Pairing;
+using ClipboardElrato.Platform.System;
+using Microsoft.Extensions.Time.Testing;
+using Xunit;
+
+namespace ClipboardElrato.Tests;
+
+/// <summary>The clipboard jobs as the App runs them: ClipboardRouter, LanClipboardLink, ClipboardBridge, a paired stand-in.</summary>
+public sealed class BridgeTests : IAsyncLifetime
+{
+    private static readonly byte[] Png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 1, 2, 3];
+    private PhoneHarness _harness = null!;
+    private ClipboardRouter _router = null!;
+
+    public async Task InitializeAsync()
+    {
+        _harness = await PhoneHarness.PairAsync();
+        _router = Router(Bridge(new Advertised()));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _router.DisposeAsync();
+        await _harness.DisposeAsync();
+    }
+
+    private sealed class Advertised(params AdvertisedPhone[] phones) : IPhoneDiscovery
+    {
+        public Task<IReadOnlyList<AdvertisedPhone>> BrowseAsync(TimeSpan duration, CancellationToken cancellationToken = default)
+            => Task.FromResult<IReadOnlyList<AdvertisedPhone>>(phones);
+    }
+
+    /// <summary>The Bluetooth side, never chosen here.</summary>
+    private sealed class NoBluetooth : IBluetoothClipboardLink
+    {
+        public Task<BluetoothLinkStatus> CheckAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<bool> DisconnectAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<bool> CheckDeviceAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+        public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
+            Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public ValueTask DisposeAsync() => default;
+    }
+
+    private ClipboardBridge Bridge(IPhoneDiscovery discovery, IReadOnlyList<string>? gateways = null, bool local = true)
+        => new(_harness.Transport, _harness.Store, discovery, gateways: () => gateways ?? [], isLocalNetwork: _ => local);
+
+    private static ClipboardRouter Router(ClipboardBridge bridge)
+        => new(new LanClipboardLink(bridge), new NoBluetooth(), chosen: () => ClipboardTransport.Wifi);
+
+    [Fact]
+    public async Task SentTextAndImageArriveOnThePhoneLockedWhileLocked()
+    {
+        Assert.Equal(SendDisposition.Delivered, await _router.SendTextAsync("hello"));
+        Assert.Equal(SendDisposition.Delivered, await _router.SendImageAsync(Png));
+        _harness.Phone.Run("lock");
+        Assert.Equal(SendDisposition.Locked, await _router.SendTextAsync("while locked"));
+        Assert.StartsWith("text: hello\nimage: 11 bytes\ntext: while locked", _harness.Phone.Run("show"));
+    }
+
+    [Fact]
+    public async Task PhoneRefusalsComeBackAsBridgeExceptions()
+    {
+        async Task<string> Refused(Func<Task> send) => (await Assert.ThrowsAsync<BridgeException>(send)).Code;
+        Assert.Equal("CLIPBOARD_TOO_LARGE", await Refused(() => _router.SendTextAsync(new string('가', 1366))));
+        Assert.Equal("CLIPBOARD_CONTAINS_NUL", await Refused(() => _router.SendTextAsync("a\0b")));
+        Assert.Equal("CLIPBOARD_IMAGE_INVALID", await Refused(() => _router.SendImageAsync(new byte[] { 1, 2, 3 })));
+        _harness.Store.DeletePairing();
+        Assert.Equal("NOT_PAIRED", await Refused(() => _router.SendTextAsync("hello")));
+        Assert.False((await _router.CheckAsync()).Reachable);
+    }
+
+    [Fact]
+    public async Task ReceiveWritesThroughTheCallbacksAndAcknowledges()
+    {
+        var written = new List<object>();
+        Task<ReceiveResult> Receive(Action? during = null) => _router.ReceiveAsync(
+            (text, _) => { written.Add(text); during?.Invoke(); return Task.CompletedTask; },
+            (png, _) => { written.Add(png); return Task.CompletedTask; });
+
+        var nothing = await Receive();
+        Assert.False(nothing.HasText || nothing.HasImage);
+
+        _harness.Phone.Run("copy from phone");
+        // The phone's user copies again while the PC writes: confirmed, and the newer one waits.
+        var first = await Receive(() => _harness.Phone.Run("copy newer"));
+        Assert.Equal(("clipboard_written_newer_pending", "from phone", true), Read(first));
+        Assert.Equal(("clipboard_written", "newer", true), Read(await Receive()));
+
+        string file = Path.Combine(_harness.Phone.Folder, "..", Path.GetRandomFileName() + ".png");
+        await File.WriteAllBytesAsync(file, Png);
+        _harness.Phone.Run($"copy-image {file}");
+        var image = await Receive();
+        Assert.True(image.HasImage && !image.HasText && image.Status == "clipboard_written");
+        Assert.Equal(Png, written[^1]);
+        File.Delete(file);
+    }
+
+    private static (string, string, bool) Read(ReceiveResult result) => (result.Status, result.Text, result.HasText);
+
+    [Fact]
+    public async Task ReceiveFailuresInTheCallbackOrTheAckAreTheCallersToSee()
+    {
+        _harness.Phone.Run("copy from phone");
+        var refused = new InvalidOperationException("clipboard busy");
+        Assert.Same(refused, await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _router.ReceiveAsync((_, _) => throw refused, (_, _) => Task.CompletedTask)));
+        // Not acknowledged, so it is still there; this time the phone goes away before the ack.
+        var result = await _router.ReceiveAsync(async (_, _) => await _harness.Phone.DisposeAsync(), (_, _) => Task.CompletedTask);
+        Assert.Equal(("clipboard_written_unconfirmed", "from phone", true), Read(result));
+    }
+
+    [Fact]
+    public async Task PlanIsTheFreePlanAndCapabilitiesReachThePhone()
+    {
+        var answer = await _router.AskPlanAsync();
+        Assert.Equal(new PhonePlanAnswer(PhonePlanStatus.Answered, new PhonePlan(false, 1, 1)), answer);
+        Assert.Equal(CapabilityOutcome.Reported, await _router.ReportCapabilitiesAsync(BleCentralAvailability.PoweredOff));
+        Assert.EndsWith("ble_central: powered_off", _harness.Phone.Run("show"));
+    }
+
+    [Fact]
+    public async Task CheckAndWatchdogGoFromConnectedToDisconnectedWhenThePhoneStops()
+    {
+        var watchdog = new ConnectionWatchdog(new FakeTimeProvider());
+        async Task<ConnectionState> Tick()
+        {
+            watchdog.RequestImmediateCheck();
+            var tick = await watchdog.TickAsync(async token => (await _router.CheckAsync(token)).Reachable, CancellationToken.None);
+            return tick.State;
+        }
+
+        Assert.Equal(ConnectionState.Connected, await Tick());
+        await _harness.Phone.DisposeAsync();
+        Assert.Equal(ConnectionState.Connected, await Tick());
+        Assert.Equal(ConnectionState.Disconnected, await Tick());
+    }
+
+    [Fact]
+    public async Task PhoneFoundAtANewAddressIsSaved()
+    {
+        var phone = _harness.Phone;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int nothingThere = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var moved = _harness.Device with { Port = nothingThere };
+        DiscoveryEndpoint[] endpoints = [new("127.0.0.1", phone.Port)];
+        var discovery = new Advertised(new AdvertisedPhone(phone.DeviceId, phone.Name, phone.Fingerprint, endpoints));
+
+        _harness.Store.SavePairing(moved);
+        Assert.False(await Bridge(discovery, local: false).CheckDeviceAsync(CancellationToken.None));
+        Assert.Equal(moved, _harness.Store.Pairing);
+        Assert.True(await Bridge(discovery).CheckDeviceAsync(CancellationToken.None));
+        Assert.Equal(_harness.Device, _harness.Store.Pairing);
+
+        // On the phone's hotspot: the default gateway is the phone.
+        _harness.Store.SavePairing(_harness.Device with { Host = "phone.invalid" });
+        var bridge = Bridge(new Advertised(), gateways: ["127.0.0.1"]);
+        Assert.True(await Router(bridge).IsPhoneAtAsync("127.0.0.1"));
+        Assert.True((await Router(bridge).CheckAsync()).Reachable);
+        Assert.Equal(_harness.Device, _harness.Store.Pairing);
+    }
+}
