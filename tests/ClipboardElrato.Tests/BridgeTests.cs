@@ -94,6 +94,7 @@ public sealed class BridgeTests : IAsyncLifetime
         var first = await Receive(() => _harness.Phone.Run("copy newer"));
         Assert.Equal(("clipboard_written_newer_pending", "from phone", true), Read(first));
         Assert.Equal(("clipboard_written", "newer", true), Read(await Receive()));
+        Assert.Equal(["from phone", "newer"], written);
 
         string file = Path.Combine(_harness.Phone.Folder, "..", Path.GetRandomFileName() + ".png");
         await File.WriteAllBytesAsync(file, Png);
