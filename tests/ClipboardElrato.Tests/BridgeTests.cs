@@ -6,7 +6,6 @@ using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Discovery;
 using ClipboardElrato.Core.Pairing;
 using ClipboardElrato.Platform.System;
-using Microsoft.Extensions.Time.Testing;
 using Xunit;
 
 namespace ClipboardElrato.Tests;
@@ -131,7 +130,7 @@ public sealed class BridgeTests : IAsyncLifetime
     [Fact]
     public async Task CheckAndWatchdogGoFromConnectedToDisconnectedWhenThePhoneStops()
     {
-        var watchdog = new ConnectionWatchdog(new FakeTimeProvider());
+        var watchdog = new ConnectionWatchdog();
         async Task<ConnectionState> Tick()
         {
             watchdog.RequestImmediateCheck();
