@@ -69,17 +69,17 @@ public sealed partial class ClipboardBridge
                 if (!string.Equals(Convert.ToHexStringLower(hash.GetHashAndReset()), Header(answer, "X-Sha256"),
                         StringComparison.OrdinalIgnoreCase))
                     throw new BridgeException("FILE_DIGEST_MISMATCH", "The file arrived different from the phone's; nothing was kept.");
-                for (int n = 1; ; n++)
+                for (int n = 0; ; n++)
                 {
-                    var path = Path.Combine(folder, name);
+                    var kept = n == 0 ? name : $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}";
+                    var path = Path.Combine(folder, kept);
                     try
                     {
                         File.Move(part, path);
-                        return new FileReceived(path, name);
+                        return new FileReceived(path, kept);
                     }
                     catch (IOException) when (File.Exists(path) || Directory.Exists(path))
                     {
-                        name = $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}";
                     }
                     catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                     {

@@ -23,7 +23,7 @@ public sealed partial class PhoneStandIn
         };
         _calls["files/decline"] = (body, _) =>
         {
-            var id = body.GetProperty("id").GetString();
+            var id = Field(body, "id");
             lock (_lock)
                 _offered.RemoveAll(o => o.Id == id);
             return Task.FromResult<object>(new { });
@@ -34,18 +34,19 @@ public sealed partial class PhoneStandIn
         {
             if (!File.Exists(path))
                 return $"no such file: {path}";
+            using var file = File.OpenRead(path);
             var offer = new Offered(Guid.NewGuid().ToString("N"), Path.GetFullPath(path), Path.GetFileName(path),
-                new FileInfo(path).Length, Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path))));
+                file.Length, Convert.ToHexStringLower(SHA256.HashData(file)));
             lock (_lock)
                 _offered.Add(offer);
             return $"offered {offer.Name} ({offer.Bytes} bytes)";
         };
     }
 
-    /// <summary><c>files/receive {id}</c>: the bytes with <c>X-Sha256</c>; once served the offer is gone.</summary>
+    /// <summary><c>files/receive {id}</c>: the bytes with <c>X-Sha256</c> and <c>X-File-Name</c> (URI-escaped); once served the offer is gone.</summary>
     private async Task ServeOfferAsync(HttpContext context)
     {
-        var id = (await JsonSerializer.DeserializeAsync<JsonElement>(context.Request.Body)).GetProperty("id").GetString();
+        var id = Field(await JsonSerializer.DeserializeAsync<JsonElement>(context.Request.Body), "id");
         Offered? offer;
         lock (_lock)
             offer = _offered.FirstOrDefault(o => o.Id == id);
@@ -55,6 +56,7 @@ public sealed partial class PhoneStandIn
         context.Response.ContentType = "application/octet-stream";
         context.Response.ContentLength = file.Length;
         context.Response.Headers["X-Sha256"] = offer.Sha256;
+        context.Response.Headers["X-File-Name"] = Uri.EscapeDataString(offer.Name);
         await file.CopyToAsync(context.Response.Body, context.RequestAborted);
         lock (_lock)
             _offered.Remove(offer);
