@@ -1,4 +1,5 @@
 // Files between the phone and this PC: PhoneFileInbox -> BridgePhoneFiles -> ClipboardBridge -> a paired phone stand-in.
+using ClipboardElrato.App.Localization;
 using ClipboardElrato.App.ViewModels;
 using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Transport;
@@ -96,7 +97,7 @@ public sealed class FileTests : IAsyncLifetime
         File.Delete(Path.Combine(_pc, "b.txt"));
         await _inbox.AcceptAsync(kept);
         Assert.Empty(_inbox.Offers);
-        Assert.Equal("휴대폰에 더 이상 없는 파일입니다.", _inbox.Note);
+        Assert.Equal(Strings.Instance.Text("휴대폰에 더 이상 없는 파일입니다."), _inbox.Note);
         Assert.Empty(Directory.GetFiles(_saved));
     }
 
