@@ -44,6 +44,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
         AddPairing();
         AddClipboard();
         AddFiles();
+        AddBluetooth();
     }
 
     public string DeviceId { get; } = Guid.NewGuid().ToString("D");
@@ -57,6 +58,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
     partial void AddPairing();
     partial void AddClipboard();
     partial void AddFiles();
+    partial void AddBluetooth();
 
     /// <summary>Listens with HTTPS on 127.0.0.1:<paramref name="port"/> (0 picks a free one).</summary>
     public static async Task<PhoneStandIn> StartAsync(int port = 0, string? folder = null)
@@ -127,6 +129,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        StopBluetooth();
         if (_app is not null)
             await _app.DisposeAsync();
         _certificate.Dispose();
