@@ -18,16 +18,8 @@ public sealed record DiscoveryEndpoint(string Host, int Port);
 public static class DiscoveryAdvertisement
 {
     /// <summary>True for the 8-4-4-4-12 lowercase form that <see cref="Guid.ToString()"/> writes.</summary>
-    public static bool IsCanonicalUuid(string? value) => throw new NotImplementedException();
-}
-
-/// <summary>An address typed by hand: <c>host</c> or <c>host:port</c>.</summary>
-public static class ManualEndpointEntry
-{
-    public const int DefaultPort = 48620;
-
-    public static bool TryParse(string? text, [NotNullWhen(true)] out DiscoveryEndpoint? endpoint, out string? failure, AddressPolicy policy)
-        => throw new NotImplementedException();
+    public static bool IsCanonicalUuid(string? value) =>
+        Guid.TryParseExact(value, "D", out var id) && id.ToString("D") == value;
 }
 
 public enum PhoneBootstrapStatus { NotFound, Found, AmbiguousDevices, FingerprintMismatch, CertificateUnavailable, Failed }
