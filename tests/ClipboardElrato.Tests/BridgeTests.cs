@@ -30,7 +30,7 @@ public sealed class BridgeTests : IAsyncLifetime
         await _harness.DisposeAsync();
     }
 
-    private sealed class Advertised(params AdvertisedPhone[] phones) : IPhoneDiscovery
+    internal sealed class Advertised(params AdvertisedPhone[] phones) : IPhoneDiscovery
     {
         public Task<IReadOnlyList<AdvertisedPhone>> BrowseAsync(TimeSpan duration, CancellationToken cancellationToken = default)
             => Task.FromResult<IReadOnlyList<AdvertisedPhone>>(phones);
