@@ -6,7 +6,6 @@ using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Discovery;
 using ClipboardElrato.Core.Pairing;
 using ClipboardElrato.Platform.System;
-using Microsoft.Extensions.Time.Testing;
 using Xunit;
 
 namespace ClipboardElrato.Tests;
@@ -94,6 +93,7 @@ public sealed class BridgeTests : IAsyncLifetime
         var first = await Receive(() => _harness.Phone.Run("copy newer"));
         Assert.Equal(("clipboard_written_newer_pending", "from phone", true), Read(first));
         Assert.Equal(("clipboard_written", "newer", true), Read(await Receive()));
+        Assert.Equal(["from phone", "newer"], written);
 
         string file = Path.Combine(_harness.Phone.Folder, "..", Path.GetRandomFileName() + ".png");
         await File.WriteAllBytesAsync(file, Png);
@@ -130,7 +130,7 @@ public sealed class BridgeTests : IAsyncLifetime
     [Fact]
     public async Task CheckAndWatchdogGoFromConnectedToDisconnectedWhenThePhoneStops()
     {
-        var watchdog = new ConnectionWatchdog(new FakeTimeProvider());
+        var watchdog = new ConnectionWatchdog();
         async Task<ConnectionState> Tick()
         {
             watchdog.RequestImmediateCheck();
