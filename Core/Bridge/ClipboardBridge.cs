@@ -8,7 +8,7 @@ namespace ClipboardElrato.Core.Bridge;
 
 /// <summary>The clipboard exchange with the paired phone over Wi-Fi.</summary>
 public sealed partial class ClipboardBridge(ITransport transport, IPairingStore store, IPhoneDiscovery discovery,
-    Func<IReadOnlyList<string>>? gateways = null, Func<string, bool>? isLocalNetwork = null)
+    Func<IReadOnlyList<string>>? gateways = null, Func<string, bool>? isLocalNetwork = null) : IPhoneCalls
 {
     /// <summary>How long a lost phone is looked for among advertised phones.</summary>
     private static readonly TimeSpan BrowseTime = TimeSpan.FromSeconds(2);
@@ -33,35 +33,15 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
         return false;
     }
 
-    public async Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken)
-        => Disposition(await CallAsync<SendAnswer>("clipboard/send", new { Text = text }, cancellationToken));
+    public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken)
+        => ClipboardCalls.SendAsync(this, new { Text = text }, cancellationToken);
 
-    public async Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken)
-        => Disposition(await CallAsync<SendAnswer>("clipboard/send", new { ImagePng = png.ToArray() }, cancellationToken));
+    public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken)
+        => ClipboardCalls.SendAsync(this, new { ImagePng = png.ToArray() }, cancellationToken);
 
-    /// <summary>Pulls the phone's item, writes it through the callbacks, then confirms it to the phone.</summary>
-    public async Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
+    public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
         Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken)
-    {
-        var clip = await CallAsync<Pulled>("clipboard/pull", null, cancellationToken);
-        if (clip.ClipId is null || (clip.ImagePng is null && string.IsNullOrEmpty(clip.Text)))
-            return new ReceiveResult("nothing_pending");
-        if (clip.ImagePng is { } png)
-            await writeImage(png, cancellationToken);
-        else
-            await writeText(clip.Text!, cancellationToken);
-        string status;
-        try
-        {
-            status = (await CallAsync<AckAnswer>("clipboard/ack", new { clip.ClipId }, cancellationToken)).Status;
-        }
-        catch (Exception exception) when (exception is BridgeException or TransportFailure)
-        {
-            // Written here, but the phone may still hold it as pending.
-            status = "clipboard_written_unconfirmed";
-        }
-        return new ReceiveResult(status, clip.ClipId, clip.ImagePng is null ? clip.Text! : "", clip.ImagePng);
-    }
+        => ClipboardCalls.ReceiveAsync(this, writeText, writeImage, cancellationToken);
 
     /// <summary>Tells the phone what Bluetooth this PC offers.</summary>
     public async Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken)
@@ -90,6 +70,9 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
     }
 
     /// <summary>One JSON call to the paired phone; refusals come back as <see cref="BridgeException"/>.</summary>
+    Task<T> IPhoneCalls.CallAsync<T>(string name, object? body, CancellationToken cancellationToken)
+        => CallAsync<T>(name, body, cancellationToken);
+
     private Task<T> CallAsync<T>(string name, object? body, CancellationToken cancellationToken)
     {
         var (device, token) = Paired();
@@ -123,11 +106,5 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
         return found.Where(e => e != device.Endpoint && (isLocalNetwork?.Invoke(e.Host) ?? true)).Distinct().ToList();
     }
 
-    private static SendDisposition Disposition(SendAnswer answer)
-        => answer.Disposition == "locked" ? SendDisposition.Locked : SendDisposition.Delivered;
-
     private sealed record DeviceAnswer(string PhoneDeviceId);
-    private sealed record SendAnswer(string Disposition);
-    private sealed record Pulled(string? ClipId, string? Text, byte[]? ImagePng);
-    private sealed record AckAnswer(string Status);
 }

@@ -264,6 +264,7 @@ public sealed class PhoneFileInbox : Observable
     {
         // A cancelled picker aborts the whole batch before any file is touched.
         if (folder is null && AskEachTime) return;
+        var savedBefore = _lastSaved;
         // A snapshot, because each AcceptAsync takes its file off the list as it finishes.
         foreach (var row in _offers.ToList())
         {
@@ -274,7 +275,7 @@ public sealed class PhoneFileInbox : Observable
         }
         // The all-received note appears only when the list emptied and at least one file was
         // saved, not when every offer had already disappeared from the phone.
-        if (_offers.Count == 0 && _lastSaved is not null)
+        if (_offers.Count == 0 && _lastSaved != savedBefore)
         {
             Note = Text("휴대폰 파일을 모두 받았습니다 · {0}", folder ?? SaveFolder);
         }

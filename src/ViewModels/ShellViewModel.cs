@@ -234,6 +234,7 @@ public sealed class ShellViewModel : Observable
     {
         Raise(nameof(UpdateLabel));
         Raise(nameof(HasUpdate));
+        OpenReleasePageCommand.RaiseCanExecuteChanged();
     }
 
     /// <summary>

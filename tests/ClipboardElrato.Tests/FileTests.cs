@@ -81,6 +81,14 @@ public sealed class FileTests : IAsyncLifetime
         await _inbox.AcceptAllAsync();
         Assert.Empty(_inbox.Offers);
         Assert.Equal(["a.txt", "b.txt"], Directory.GetFiles(_saved).Select(Path.GetFileName).Order());
+        var allReceived = _inbox.Note;
+
+        // A batch whose only file left the phone saved nothing: no all-received note.
+        var gone = Make("c.txt", 5).Path;
+        await OfferAsync(gone);
+        File.Delete(gone);
+        await _inbox.AcceptAllAsync();
+        Assert.NotEqual(allReceived, _inbox.Note);
     }
 
     [Fact]
