@@ -35,25 +35,11 @@ public sealed class BridgeTests : IAsyncLifetime
             => Task.FromResult<IReadOnlyList<AdvertisedPhone>>(phones);
     }
 
-    /// <summary>The Bluetooth side, never chosen here.</summary>
-    private sealed class NoBluetooth : IBluetoothClipboardLink
-    {
-        public Task<BluetoothLinkStatus> CheckAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<bool> DisconnectAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<bool> CheckDeviceAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken = default)
-            => throw new NotSupportedException();
-        public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
-            Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public ValueTask DisposeAsync() => default;
-    }
-
     private ClipboardBridge Bridge(IPhoneDiscovery discovery, IReadOnlyList<string>? gateways = null, bool local = true)
         => new(_harness.Transport, _harness.Store, discovery, gateways: () => gateways ?? [], isLocalNetwork: _ => local);
 
     private static ClipboardRouter Router(ClipboardBridge bridge)
-        => new(new LanClipboardLink(bridge), new NoBluetooth(), chosen: () => ClipboardTransport.Wifi);
+        => new(new LanClipboardLink(bridge), new FakeLink(), chosen: () => ClipboardTransport.Wifi);
 
     [Fact]
     public async Task SentTextAndImageArriveOnThePhoneLockedWhileLocked()

@@ -3,19 +3,13 @@ using ClipboardElrato.Core.Pairing;
 using ClipboardElrato.Core.Protocol;
 using ClipboardElrato.Core.Transport;
 using ClipboardElrato.Phone;
+using Microsoft.Extensions.Time.Testing;
 using Xunit;
 
 namespace ClipboardElrato.Tests;
 
 public sealed class PairingTests
 {
-    private sealed class FakeTime : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => Now;
-        public void Advance(double seconds) => Now = Now.AddSeconds(seconds);
-    }
-
     /// <summary>The real transport, except that the first commit gets no answer.</summary>
     private sealed class CommitLost(ITransport inner) : ITransport
     {
@@ -127,7 +121,7 @@ public sealed class PairingTests
     [Fact]
     public void ProgressKeepsOnePollPerGeneration()
     {
-        var progress = new PairingProgress(new FakeTime());
+        var progress = new PairingProgress(new FakeTimeProvider());
         long first = progress.Begin();
         Assert.True(progress.TryBeginPoll());
         Assert.False(progress.TryBeginPoll());
@@ -143,19 +137,19 @@ public sealed class PairingTests
     [Fact]
     public void ProgressBacksOffWhenRateLimitedAndPausesWhenUnanswered()
     {
-        var time = new FakeTime();
+        var time = new FakeTimeProvider();
         var progress = new PairingProgress(time);
         long generation = progress.Begin();
 
         Assert.True(progress.RecordStatus(PairingOutcome.RateLimited));
         Assert.False(progress.TryBeginPoll());
-        time.Advance(5);
+        time.Advance(TimeSpan.FromSeconds(5));
         Assert.True(progress.TryBeginPoll());
         progress.EndPoll(generation);
         Assert.True(progress.RecordStatus(PairingOutcome.RateLimited));
-        time.Advance(5);
+        time.Advance(TimeSpan.FromSeconds(5));
         Assert.False(progress.TryBeginPoll());
-        time.Advance(5);
+        time.Advance(TimeSpan.FromSeconds(5));
         Assert.True(progress.TryBeginPoll());
         progress.EndPoll(generation);
 
@@ -182,19 +176,19 @@ public sealed class PairingTests
     [Fact]
     public void ProgressCountsDownToTheNearerDeadlineThenHalts()
     {
-        var time = new FakeTime();
+        var time = new FakeTimeProvider();
         var progress = new PairingProgress(time);
         progress.Begin();
         Assert.Equal(0, progress.RemainingSeconds);
 
         progress.SetDeadlines(300_000, 90_000);
         Assert.Equal(90, progress.RemainingSeconds);
-        time.Advance(89.5);
+        time.Advance(TimeSpan.FromSeconds(89.5));
         Assert.Equal(1, progress.RemainingSeconds);
         Assert.True(progress.TryBeginPoll());
         progress.EndPoll(0);
 
-        time.Advance(0.5);
+        time.Advance(TimeSpan.FromSeconds(0.5));
         Assert.Equal(0, progress.RemainingSeconds);
         Assert.False(progress.TryBeginPoll());
         Assert.Equal(new PairingHalt("연결 요청이 만료되었습니다. 다시 연결해 주세요.", false), progress.Halt);

@@ -4,48 +4,43 @@ using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Pairing;
 using ClipboardElrato.Core.Transport;
 using ClipboardElrato.Platform.System;
+using Microsoft.Extensions.Time.Testing;
 
 namespace ClipboardElrato.Tests;
 
-/// <summary>A clock the test moves by hand.</summary>
-public sealed class ManualTime : TimeProvider
+/// <summary>A link double: reachable or not, failing or not, recording what it sent.</summary>
+internal sealed class FakeLink : IBluetoothClipboardLink, ILanClipboardLink
 {
-    public DateTimeOffset Now { get; set; } = new(2026, 12, 13, 9, 0, 0, TimeSpan.Zero);
-    public override DateTimeOffset GetUtcNow() => Now;
+    public bool Reachable;
+    public Exception? Failure;
+    public List<string> Sent = new();
+    public Task<bool> CheckDeviceAsync(CancellationToken cancellationToken = default) => Task.FromResult(Reachable);
+    public Task<BluetoothLinkStatus> CheckAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult(new BluetoothLinkStatus(Reachable ? BluetoothLinkState.Ready : BluetoothLinkState.NotFound));
+    public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken = default)
+    {
+        if (Failure is not null) throw Failure;
+        Sent.Add(text);
+        return Task.FromResult(SendDisposition.Delivered);
+    }
+    public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
+        Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task<bool> DisconnectAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
+    public Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task<bool> IsPairedPhoneAtAsync(string host, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public Task<PhonePlanAnswer> AskPlanAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
 public class RouterTests
 {
-    sealed class FakeLink : IBluetoothClipboardLink, ILanClipboardLink
-    {
-        public bool Reachable;
-        public Exception? Failure;
-        public List<string> Sent = new();
-        public Task<bool> CheckDeviceAsync(CancellationToken cancellationToken = default) => Task.FromResult(Reachable);
-        public Task<BluetoothLinkStatus> CheckAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(new BluetoothLinkStatus(Reachable ? BluetoothLinkState.Ready : BluetoothLinkState.NotFound));
-        public Task<SendDisposition> SendTextAsync(string text, CancellationToken cancellationToken = default)
-        {
-            if (Failure is not null) throw Failure;
-            Sent.Add(text);
-            return Task.FromResult(SendDisposition.Delivered);
-        }
-        public Task<SendDisposition> SendImageAsync(ReadOnlyMemory<byte> png, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ReceiveResult> ReceiveClipboardAsync(Func<string, CancellationToken, Task> writeText,
-            Func<byte[], CancellationToken, Task> writeImage, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<bool> DisconnectAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
-        public Task<CapabilityOutcome> ShareCapabilitiesAsync(BleCentralAvailability bleCentral, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<bool> IsPairedPhoneAtAsync(string host, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<PhonePlanAnswer> AskPlanAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
     [Fact]
     public async Task AutomaticChoiceFallsBackToBluetoothAndAWiFiProbeSwitchesBack()
     {
         var wifi = new FakeLink();
         var bluetooth = new FakeLink { Reachable = true };
-        var time = new ManualTime();
+        var time = new FakeTimeProvider();
         await using var router = new ClipboardRouter(wifi, bluetooth, () => ClipboardTransport.Automatic, time);
 
         var check = await router.CheckAsync();
@@ -53,7 +48,7 @@ public class RouterTests
         await router.SendTextAsync("over bluetooth");
 
         wifi.Reachable = true;
-        time.Now += ClipboardRouter.WiFiProbeInterval;
+        time.Advance(ClipboardRouter.WiFiProbeInterval);
         await router.SendTextAsync("over wifi");
         await router.PendingWiFiCheck;
 
