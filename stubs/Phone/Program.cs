@@ -12,5 +12,6 @@ using var advertising = args.Contains("--advertise") ? phone.Advertise() : null;
 Console.WriteLine($"phone listening on https://127.0.0.1:{phone.Port}");
 Console.WriteLine($"fingerprint: {phone.Fingerprint}");
 Console.WriteLine($"connection number: {phone.ConnectionNumber}");
+Console.WriteLine($"bluetooth frames on 127.0.0.1:{phone.BluetoothPort}");
 while (Console.ReadLine() is { } line)
     Console.WriteLine(phone.Run(line));
