@@ -26,8 +26,8 @@ public sealed class WindowsBluetoothCentral(BluetoothCapabilityProbe probe) : IB
             case BleCentralAvailability.Unsupported or BleCentralAvailability.Unauthorized:
                 throw new BridgeException("BLUETOOTH_UNAVAILABLE", "This PC cannot use Bluetooth LE.");
         }
-        ulong address = await FindAsync(BluetoothGatt.Tag(phoneDeviceId), cancellationToken).ConfigureAwait(false);
-        var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address).AsTask(cancellationToken).ConfigureAwait(false)
+        var (address, type) = await FindAsync(BluetoothGatt.Tag(phoneDeviceId), cancellationToken).ConfigureAwait(false);
+        var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address, type).AsTask(cancellationToken).ConfigureAwait(false)
             ?? throw NotFound();
         var connection = new Connection(device);
         try { await connection.OpenAsync(cancellationToken).ConfigureAwait(false); }
@@ -58,16 +58,17 @@ public sealed class WindowsBluetoothCentral(BluetoothCapabilityProbe probe) : IB
     }
 
     /// <summary>Listens for the advertisement whose manufacturer data carries the phone's tag.</summary>
-    private static async Task<ulong> FindAsync(byte[] tag, CancellationToken cancellationToken)
+    private static async Task<(ulong, BluetoothAddressType)> FindAsync(byte[] tag, CancellationToken cancellationToken)
     {
-        var found = new TaskCompletionSource<ulong>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var watcher = new BluetoothLEAdvertisementWatcher();
+        var found = new TaskCompletionSource<(ulong, BluetoothAddressType)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Active, so the phone's scan response is seen too.
+        var watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
         watcher.Received += (_, args) =>
         {
             foreach (var data in args.Advertisement.GetManufacturerDataByCompanyId(BluetoothGatt.CompanyId))
             {
                 if (data.Data.ToArray().AsSpan().SequenceEqual(tag))
-                    found.TrySetResult(args.BluetoothAddress);
+                    found.TrySetResult((args.BluetoothAddress, args.BluetoothAddressType));
             }
         };
         watcher.Stopped += (_, args) => found.TrySetException(args.Error switch

@@ -49,6 +49,8 @@ public sealed class AppSettingsStore(string? storageDirectory)
 /// <summary>The JSON files in the storage folder (default %LOCALAPPDATA%\clipboard-elrato).</summary>
 internal static class JsonFile
 {
+    /// <summary>One reader or writer at a time: a file being replaced reads as missing otherwise.</summary>
+    private static readonly Lock Gate = new();
     // Enums as names; a missing or null value where the type has none makes the file broken.
     private static readonly JsonSerializerOptions Options = new()
     {
@@ -67,7 +69,8 @@ internal static class JsonFile
     {
         try
         {
-            return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options);
+            lock (Gate)
+                return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -80,13 +83,19 @@ internal static class JsonFile
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(value, Options));
-        File.Move(temporary, path, overwrite: true);
+        lock (Gate)
+        {
+            File.WriteAllText(temporary, JsonSerializer.Serialize(value, Options));
+            File.Move(temporary, path, overwrite: true);
+        }
     }
 
     public static void Delete(string path)
     {
-        if (File.Exists(path))
-            File.Delete(path);
+        lock (Gate)
+        {
+            if (File.Exists(path))
+                File.Delete(path);
+        }
     }
 }
