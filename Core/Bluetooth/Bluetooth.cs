@@ -61,7 +61,7 @@ public static class BluetoothGatt
 public static class BluetoothFrame
 {
     /// <summary>Room for an 8 MB image in base64 with its JSON.</summary>
-    public const int MaxLength = 16 << 20;
+    private const int MaxLength = 16 << 20;
 
     public static byte[] Prefixed(byte[] payload)
     {

@@ -46,7 +46,7 @@ public sealed partial class ClipboardBridge
                         int read;
                         try
                         {
-                            read = await body.ReadAsync(buffer, cancellationToken);
+                            read = await body.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
                         }
                         catch (IOException lost)
                         {
@@ -57,7 +57,7 @@ public sealed partial class ClipboardBridge
                         hash.AppendData(buffer, 0, read);
                         try
                         {
-                            await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                            await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
                         }
                         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                         {
@@ -183,7 +183,7 @@ public sealed partial class ClipboardBridge
         {
             if (Finished || buffer.Length == 0)
                 return 0;
-            var read = await file.ReadAsync(buffer[..(int)Math.Min(buffer.Length, length - _done)], cancellationToken);
+            var read = await file.ReadAsync(buffer[..(int)Math.Min(buffer.Length, length - _done)], cancellationToken).ConfigureAwait(false);
             _hash.AppendData(buffer.Span[..read]);
             _done += read;
             if (_done < length && read > 0)

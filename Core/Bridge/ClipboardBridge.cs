@@ -13,6 +13,9 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
     /// <summary>How long a lost phone is looked for among advertised phones.</summary>
     private static readonly TimeSpan BrowseTime = TimeSpan.FromSeconds(2);
 
+    /// <summary>How long one address may take to answer, so the next is still tried within the watchdog's deadline.</summary>
+    private static readonly TimeSpan AnswerTime = TimeSpan.FromSeconds(3);
+
     /// <summary>The phone's error envelope as the caller sees it.</summary>
     private static readonly Func<string, string, Exception> Refuse = (code, message) => new BridgeException(code, message);
 
@@ -27,7 +30,9 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
         {
             if (!await AnswersAsync(device, endpoint, token, cancellationToken))
                 continue;
-            store.SavePairing(device with { Host = endpoint.Host, Port = endpoint.Port });
+            // Not over a Forget or a new pairing made meanwhile.
+            if (store.LoadPairing()?.GrantId == device.GrantId)
+                store.SavePairing(device with { Host = endpoint.Host, Port = endpoint.Port });
             return true;
         }
         return false;
@@ -82,12 +87,15 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
     /// <summary>Whether the phone at <paramref name="endpoint"/> is the paired one. No answer is false.</summary>
     private async Task<bool> AnswersAsync(PairedDevice device, TransportEndpoint endpoint, string token, CancellationToken cancellationToken)
     {
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        limit.CancelAfter(AnswerTime);
         try
         {
-            var answer = await transport.CallAsync<DeviceAnswer>(endpoint, "device/check", null, token, Refuse, cancellationToken);
+            var answer = await transport.CallAsync<DeviceAnswer>(endpoint, "device/check", null, token, Refuse, limit.Token);
             return answer.PhoneDeviceId == device.PhoneDeviceId;
         }
-        catch (Exception exception) when (exception is BridgeException or TransportFailure)
+        catch (Exception exception) when (exception is BridgeException or TransportFailure
+            || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {
             return false;
         }

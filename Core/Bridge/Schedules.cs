@@ -9,7 +9,7 @@ public sealed class AutomaticReceiveSchedule
     public static readonly TimeSpan BaseDelay = TimeSpan.FromSeconds(2);
 
     /// <summary>Failures double the wait up to this.</summary>
-    public static readonly TimeSpan MaximumDelay = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan MaximumDelay = TimeSpan.FromSeconds(30);
 
     private readonly Lock _lock = new();
     private TimeSpan _delay = BaseDelay;
@@ -71,7 +71,7 @@ public sealed class ConnectionWatchdog(TimeProvider? time = null)
     public static readonly TimeSpan DisconnectedInterval = TimeSpan.FromSeconds(15);
 
     /// <summary>Misses in a row before the phone counts as disconnected.</summary>
-    public const int MissesBeforeDisconnected = 2;
+    private const int MissesBeforeDisconnected = 2;
 
     private readonly TimeProvider _time = time ?? TimeProvider.System;
     private readonly Lock _lock = new();
@@ -106,7 +106,7 @@ public sealed class ConnectionWatchdog(TimeProvider? time = null)
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, deadline.Token);
             reachable = await check(linked.Token).WaitAsync(linked.Token);
         }
-        catch (Exception) when (!cancellationToken.IsCancellationRequested)
+        catch
         {
             reachable = false;
         }

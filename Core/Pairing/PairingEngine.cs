@@ -15,10 +15,10 @@ public sealed class PairingEngine(ITransport transport, IPairingStore store, Cli
     private sealed record Granted(string GrantId, string Token, long PairingGeneration, long CredentialGeneration);
 
     /// <summary>Joins the phone's pairing with its 8-digit number, or continues the stored attempt with the same number
-    /// (or one past <c>credentials_stored</c>) unless <paramref name="restart"/>.</summary>
+    /// (or one past <c>credentials_stored</c>). <paramref name="restart"/> is not used.</summary>
     public async Task<PairingBinding> JoinAsync(string connectionNumber, TransportEndpoint endpoint, bool restart, CancellationToken cancellationToken)
     {
-        if (!restart && store.LoadAttempt() is { } attempt
+        if (store.LoadAttempt() is { } attempt
             && (attempt.Stage == CredentialsStored || attempt.ConnectionNumber == connectionNumber))
         {
             try
@@ -75,7 +75,7 @@ public sealed class PairingEngine(ITransport transport, IPairingStore store, Cli
     }
 
     /// <summary>Takes the phone's grant, stores the token, commits, then saves the pairing and drops the attempt.
-    /// PAIRING_PENDING until both approved; PAIRING_COMMIT_UNCONFIRMED when the commit got no answer (the next call continues).</summary>
+    /// PAIRING_PENDING until both approved; PAIRING_COMMIT_UNCONFIRMED when the commit got no answer or an unexpected one (the next call continues).</summary>
     public async Task<PairedDevice> CompleteAsync(CancellationToken cancellationToken = default)
     {
         var attempt = Current();
@@ -99,15 +99,15 @@ public sealed class PairingEngine(ITransport transport, IPairingStore store, Cli
             await CallAsync<object>(attempt.Endpoint!, "pairing/commit",
                 new { session_id = attempt.SessionId, grant_id = attempt.GrantId }, cancellationToken);
         }
-        catch (TransportFailure failure)
+        catch (PairingProtocolException refused) when (refused.Code is "PAIRING_INVALID_GRANT" or "PAIRING_CLOSED" or "PAIRING_SESSION_EXPIRED")
         {
-            throw new PairingProtocolException("PAIRING_COMMIT_UNCONFIRMED", failure.Message, failure);
-        }
-        catch (PairingProtocolException)
-        {
-            // The phone refused the grant: this attempt can never finish.
+            // The phone says the grant or session is over: this attempt can never finish.
             store.DeleteAttempt();
             throw;
+        }
+        catch (Exception failure) when (failure is TransportFailure or PairingProtocolException)
+        {
+            throw new PairingProtocolException("PAIRING_COMMIT_UNCONFIRMED", failure.Message, failure);
         }
 
         var endpoint = attempt.Endpoint!;

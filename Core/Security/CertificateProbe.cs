@@ -27,12 +27,11 @@ public static class CertificateProbe
         string.Join(' ', (fingerprint ?? "").Chunk(4).Select(group => new string(group)));
 
     /// <summary>Connects with TLS, trusting any certificate, and returns the one the phone shows in pinned form.</summary>
-    public static async Task<string> FetchFingerprintAsync(string host, int port, AddressPolicy policy,
-        TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+    public static async Task<string> FetchFingerprintAsync(string host, int port, AddressPolicy policy, CancellationToken cancellationToken = default)
     {
         AddressCheck.Ensure(policy, host);
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        limit.CancelAfter(timeout ?? TimeSpan.FromSeconds(10));
+        limit.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
             using var tcp = new TcpClient();

@@ -20,8 +20,18 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
     {
         using var request = Request(endpoint, name, token);
         request.Content = JsonContent.Create(body ?? new { }, options: WireJson.Options);
-        using var response = await SendAsync(endpoint, request, CallTimeout, refuse, cancellationToken);
-        return await ReadAsync<T>(response, refuse, cancellationToken);
+        // One timeout for the answer's headers and its body.
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        limit.CancelAfter(CallTimeout);
+        try
+        {
+            using var response = await SendAsync(endpoint, request, null, refuse, limit.Token);
+            return await ReadAsync<T>(response, refuse, limit.Token);
+        }
+        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw Failure(exception, endpoint.Fingerprint);
+        }
     }
 
     public async Task<T> UploadAsync<T>(TransportEndpoint endpoint, string name, Stream content, IReadOnlyDictionary<string, string> headers,
@@ -138,6 +148,7 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
 
     private static HttpClient Client(string pin) => new(new SocketsHttpHandler
     {
+        AllowAutoRedirect = false,
         ConnectTimeout = TimeSpan.FromSeconds(10),
         PooledConnectionIdleTimeout = TimeSpan.FromSeconds(30),
         SslOptions = new SslClientAuthenticationOptions

@@ -29,16 +29,16 @@ public enum AddressPolicy
 /// <summary>Host, port and the certificate fingerprint to pin.</summary>
 public sealed record TransportEndpoint(string Host, int Port, string Fingerprint);
 
-/// <summary>A call that got no answer. <see cref="Delivery"/> is <c>not_sent</c> when nothing left this machine.</summary>
+/// <summary>A call that got no answer. <paramref name="delivery"/> is <c>not_sent</c> when nothing left this machine.</summary>
+#pragma warning disable CS9113 // stage (where it failed) is named by callers, read by none.
 public sealed class TransportFailure(string code, string stage, string delivery, string message, Exception? innerException = null)
     : Exception(message, innerException)
+#pragma warning restore CS9113
 {
     public string Code { get; } = code;
-    public string Stage { get; } = stage;
-    public string Delivery { get; } = delivery;
 
     /// <summary>True only when the request cannot have reached the phone.</summary>
-    public bool IsSafeToRetry => Delivery == "not_sent";
+    public bool IsSafeToRetry { get; } = delivery == "not_sent";
 }
 
 /// <summary>The wire's JSON form: snake_case names, nulls left out.</summary>

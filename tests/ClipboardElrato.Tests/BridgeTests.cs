@@ -134,19 +134,21 @@ public sealed class BridgeTests : IAsyncLifetime
     public async Task PhoneFoundAtANewAddressIsSaved()
     {
         var phone = _harness.Phone;
+        // The old address takes the connection but never answers: the heartbeat's deadline must still leave time to look elsewhere.
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int nothingThere = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var moved = _harness.Device with { Port = nothingThere };
+        var moved = _harness.Device with { Port = ((IPEndPoint)listener.LocalEndpoint).Port };
         DiscoveryEndpoint[] endpoints = [new("127.0.0.1", phone.Port)];
         var discovery = new Advertised(new AdvertisedPhone(phone.DeviceId, phone.Name, phone.Fingerprint, endpoints));
 
         _harness.Store.SavePairing(moved);
+        var tick = await new ConnectionWatchdog().TickAsync(Bridge(discovery).CheckDeviceAsync, CancellationToken.None);
+        Assert.Equal(ConnectionState.Connected, tick.State);
+        Assert.Equal(_harness.Device, _harness.Store.Pairing);
+        listener.Stop();
+        _harness.Store.SavePairing(moved);
         Assert.False(await Bridge(discovery, local: false).CheckDeviceAsync(CancellationToken.None));
         Assert.Equal(moved, _harness.Store.Pairing);
-        Assert.True(await Bridge(discovery).CheckDeviceAsync(CancellationToken.None));
-        Assert.Equal(_harness.Device, _harness.Store.Pairing);
 
         // On the phone's hotspot: the default gateway is the phone.
         _harness.Store.SavePairing(_harness.Device with { Host = "phone.invalid" });
