@@ -27,10 +27,10 @@ public sealed partial class PhoneStandIn
             lock (_lock)
                 return Task.FromResult<object>(_clip is (string id, var text, var image) ? new { ClipId = id, Text = text, ImagePng = image } : new object());
         };
-        _calls["clipboard/ack"] = (body, _) => Task.FromResult(Confirm(PairingText(body, "clip_id")));
+        _calls["clipboard/ack"] = (body, _) => Task.FromResult(Confirm(RequiredField(body, "clip_id")));
         _calls["capabilities"] = (body, _) =>
         {
-            lock (_lock) _bleCentral = PairingText(body, "ble_central");
+            lock (_lock) _bleCentral = RequiredField(body, "ble_central");
             return Task.FromResult<object>(new { });
         };
         // The free plan: one computer.
@@ -40,7 +40,7 @@ public sealed partial class PhoneStandIn
         };
 
         _commands["copy"] = text => Copy(text, null);
-        _commands["copy-image"] = file => Copy(null, File.ReadAllBytes(file));
+        _commands["copy-image"] = file => File.Exists(file) ? Copy(null, File.ReadAllBytes(file)) : $"no such file: {file}";
         _commands["lock"] = _ => { lock (_lock) _locked = true; return "locked"; };
         _commands["unlock"] = _ => { lock (_lock) _locked = false; return "unlocked"; };
         _commands["show"] = _ =>
@@ -52,9 +52,6 @@ public sealed partial class PhoneStandIn
             }
         };
     }
-
-    private static string? Field(JsonElement body, string name)
-        => body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value) ? value.GetString() : null;
 
     /// <summary>A text or PNG from the PC, refused as the phone app refuses it.</summary>
     private object Take(JsonElement body)

@@ -30,7 +30,7 @@ public sealed partial class PhoneStandIn
     {
         Open("pairing/join", body =>
         {
-            string number = PairingText(body, "connection_number");
+            string number = RequiredField(body, "connection_number");
             if (number.Length != 8 || !number.All(char.IsAsciiDigit))
                 throw new PhoneError("PAIRING_INVALID_NUMBER", "The connection number has 8 digits.");
             if (DateTimeOffset.UtcNow < _joinsRefusedUntil)
@@ -44,7 +44,7 @@ public sealed partial class PhoneStandIn
             _wrongNumbers = 0;
             string phoneNonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
             _pairingSession = new PairingSession(Guid.NewGuid().ToString("N"), PairingBinding.Derive(number, Fingerprint,
-                PairingText(body, "client_device_id"), DeviceId, PairingText(body, "client_nonce"), phoneNonce));
+                RequiredField(body, "client_device_id"), DeviceId, RequiredField(body, "client_nonce"), phoneNonce));
             return new
             {
                 session_id = _pairingSession.Id, phone_device_id = DeviceId, phone_name = Name, phone_nonce = phoneNonce,
@@ -72,8 +72,8 @@ public sealed partial class PhoneStandIn
         });
         Open("pairing/commit", body =>
         {
-            var session = _pairingSession is { Committed: true } done && done.Id == PairingText(body, "session_id") ? done : PendingSession(body);
-            if (session.GrantId is null || session.GrantId != PairingText(body, "grant_id"))
+            var session = _pairingSession is { Committed: true } done && done.Id == RequiredField(body, "session_id") ? done : PendingSession(body);
+            if (session.GrantId is null || session.GrantId != RequiredField(body, "grant_id"))
                 throw new PhoneError("PAIRING_INVALID_GRANT", "The phone issued no such grant.");
             session.Committed = true;
             _tokens.Add(session.Token!);
@@ -81,7 +81,7 @@ public sealed partial class PhoneStandIn
         });
         Open("pairing/cancel", body =>
         {
-            if (_pairingSession?.Id == PairingText(body, "session_id") && !_pairingSession.Committed)
+            if (_pairingSession?.Id == RequiredField(body, "session_id") && !_pairingSession.Committed)
                 _pairingSession = null;
             return new { };
         });
@@ -116,7 +116,7 @@ public sealed partial class PhoneStandIn
     /// <summary>The open session the call names, within its windows.</summary>
     private PairingSession PendingSession(JsonElement body)
     {
-        if (_pairingSession is not { Committed: false } session || session.Id != PairingText(body, "session_id"))
+        if (_pairingSession is not { Committed: false } session || session.Id != RequiredField(body, "session_id"))
             throw new PhoneError("PAIRING_CLOSED", "The phone has no such pairing request.", 404);
         if (DateTimeOffset.UtcNow > session.SessionEnds)
             throw new PhoneError("PAIRING_SESSION_EXPIRED", "The pairing session expired.", 410);
@@ -129,7 +129,7 @@ public sealed partial class PhoneStandIn
     private PairingSession BoundSession(JsonElement body)
     {
         var session = PendingSession(body);
-        if (PairingText(body, "binding_id") != session.BindingId)
+        if (RequiredField(body, "binding_id") != session.BindingId)
             throw new PhoneError("WIFI_PAIRING_BINDING_MISMATCH", "The comparison values differ.", 409);
         return session;
     }
@@ -146,8 +146,4 @@ public sealed partial class PhoneStandIn
             session_remaining_ms = sessionLeft,
         };
     }
-
-    private static string PairingText(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()! : throw new PhoneError("BAD_REQUEST", $"{name} is missing.");
 }

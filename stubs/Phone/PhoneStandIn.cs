@@ -32,9 +32,9 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
     private readonly X509Certificate2 _certificate;
     private WebApplication? _app;
 
-    private PhoneStandIn(string? folder)
+    private PhoneStandIn()
     {
-        Folder = folder ?? Directory.CreateTempSubdirectory("phone-").FullName;
+        Folder = Directory.CreateTempSubdirectory("phone-").FullName;
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest("CN=clipboard-elrato phone", key, HashAlgorithmName.SHA256);
         using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
@@ -49,10 +49,10 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
 
     public string DeviceId { get; } = Guid.NewGuid().ToString("D");
     public string Name { get; } = "Test phone";
-    /// <summary>Where files the PC sends are saved.</summary>
+    /// <summary>Where files the PC sends are saved; deleted on dispose.</summary>
     public string Folder { get; }
     public string Fingerprint { get; }
-    public string ConnectionNumber { get; private set; }
+    public string ConnectionNumber { get; }
     public int Port { get; private set; }
 
     partial void AddPairing();
@@ -61,9 +61,9 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
     partial void AddBluetooth();
 
     /// <summary>Listens with HTTPS on 127.0.0.1:<paramref name="port"/> (0 picks a free one).</summary>
-    public static async Task<PhoneStandIn> StartAsync(int port = 0, string? folder = null)
+    public static async Task<PhoneStandIn> StartAsync(int port = 0)
     {
-        var phone = new PhoneStandIn(folder);
+        var phone = new PhoneStandIn();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel =>
@@ -101,7 +101,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
     }
 
     /// <summary>One JSON call as the phone app answers it, whichever way it arrived.</summary>
-    public Task<object> CallAsync(string name, JsonElement body, string? token)
+    private Task<object> CallAsync(string name, JsonElement body, string? token)
     {
         if (!_calls.TryGetValue(name, out var call))
             throw new PhoneError("UNKNOWN_CALL", $"The phone has no call {name}.", 404);
@@ -118,6 +118,14 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
         }
     }
 
+    /// <summary>The body's string field <paramref name="name"/>, else null.</summary>
+    private static string? Field(JsonElement body, string name) =>
+        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString() : null;
+
+    private static string RequiredField(JsonElement body, string name) =>
+        Field(body, name) ?? throw new PhoneError("BAD_REQUEST", $"{name} is missing.");
+
     /// <summary>Runs one line the phone's user typed and returns what the phone shows.</summary>
     public string Run(string line)
     {
@@ -133,5 +141,7 @@ public sealed partial class PhoneStandIn : IAsyncDisposable
         if (_app is not null)
             await _app.DisposeAsync();
         _certificate.Dispose();
+        try { Directory.Delete(Folder, true); }
+        catch (IOException) { }
     }
 }

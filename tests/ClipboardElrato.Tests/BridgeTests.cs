@@ -81,13 +81,12 @@ public sealed class BridgeTests : IAsyncLifetime
         Assert.Equal(("clipboard_written", "newer", true), Read(await Receive()));
         Assert.Equal(["from phone", "newer"], written);
 
-        string file = Path.Combine(_harness.Phone.Folder, "..", Path.GetRandomFileName() + ".png");
+        string file = Path.Combine(_harness.Phone.Folder, "clip.png");
         await File.WriteAllBytesAsync(file, Png);
         _harness.Phone.Run($"copy-image {file}");
         var image = await Receive();
         Assert.True(image.HasImage && !image.HasText && image.Status == "clipboard_written");
         Assert.Equal(Png, written[^1]);
-        File.Delete(file);
     }
 
     private static (string, string, bool) Read(ReceiveResult result) => (result.Status, result.Text, result.HasText);

@@ -28,7 +28,7 @@ public sealed class FileTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _harness.DisposeAsync();
-        foreach (var folder in new[] { _pc, _saved, _harness.Phone.Folder })
+        foreach (var folder in new[] { _pc, _saved })
             Directory.Delete(folder, true);
     }
 
