@@ -30,12 +30,12 @@ public enum AddressPolicy
 public sealed record TransportEndpoint(string Host, int Port, string Fingerprint);
 
 /// <summary>A call that got no answer. <paramref name="delivery"/> is <c>not_sent</c> when nothing left this machine.</summary>
-#pragma warning disable CS9113 // stage (where it failed) is named by callers, read by none.
 public sealed class TransportFailure(string code, string stage, string delivery, string message, Exception? innerException = null)
     : Exception(message, innerException)
-#pragma warning restore CS9113
 {
     public string Code { get; } = code;
+    /// <summary>Where the call failed.</summary>
+    public string Stage { get; } = stage;
 
     /// <summary>True only when the request cannot have reached the phone.</summary>
     public bool IsSafeToRetry { get; } = delivery == "not_sent";
