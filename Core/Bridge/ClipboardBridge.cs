@@ -2,6 +2,7 @@ using System.Text.Json;
 using ClipboardElrato.Core.Bluetooth;
 using ClipboardElrato.Core.Discovery;
 using ClipboardElrato.Core.Pairing;
+using ClipboardElrato.Core.Security;
 using ClipboardElrato.Core.Transport;
 
 namespace ClipboardElrato.Core.Bridge;
@@ -22,7 +23,7 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
     /// <summary>True when the paired phone answers; else it is looked for at a new address, which is then saved.</summary>
     public async Task<bool> CheckDeviceAsync(CancellationToken cancellationToken)
     {
-        if (store.LoadPairing() is not { } device || store.LoadToken(device.GrantId) is not { } token)
+        if (store.LoadPaired() is not (var device, var token))
             return false;
         if (await AnswersAsync(device, device.Endpoint, token, cancellationToken))
             return true;
@@ -68,11 +69,7 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
 
     /// <summary>The pairing and its token; NOT_PAIRED without them.</summary>
     private (PairedDevice Device, string Token) Paired()
-    {
-        if (store.LoadPairing() is { } device && store.LoadToken(device.GrantId) is { } token)
-            return (device, token);
-        throw new BridgeException("NOT_PAIRED", "This computer is not paired with a phone.");
-    }
+        => store.LoadPaired() ?? throw new BridgeException("NOT_PAIRED", "This computer is not paired with a phone.");
 
     /// <summary>One JSON call to the paired phone; refusals come back as <see cref="BridgeException"/>.</summary>
     Task<T> IPhoneCalls.CallAsync<T>(string name, object? body, CancellationToken cancellationToken)
@@ -108,7 +105,8 @@ public sealed partial class ClipboardBridge(ITransport transport, IPairingStore 
         try { phones = await discovery.BrowseAsync(BrowseTime, cancellationToken); }
         catch (Exception) when (!cancellationToken.IsCancellationRequested) { }
         var found = phones
-            .Where(phone => phone.DeviceId == device.PhoneDeviceId && phone.Fingerprint == device.Fingerprint)
+            .Where(phone => string.Equals(phone.DeviceId, device.PhoneDeviceId, StringComparison.OrdinalIgnoreCase)
+                && CertificateFingerprint.Normalise(phone.Fingerprint) == device.Fingerprint)
             .SelectMany(phone => phone.Endpoints).Select(e => device.Endpoint with { Host = e.Host, Port = e.Port })
             .Concat((gateways?.Invoke() ?? []).Select(host => device.Endpoint with { Host = host }));
         return found.Where(e => e != device.Endpoint && (isLocalNetwork?.Invoke(e.Host) ?? true)).Distinct().ToList();

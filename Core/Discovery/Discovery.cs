@@ -17,6 +17,9 @@ public sealed record DiscoveryEndpoint(string Host, int Port);
 
 public static class DiscoveryAdvertisement
 {
+    /// <summary>The DNS-SD service the phone advertises.</summary>
+    public const string ServiceType = "_clipboard-elrato._tcp";
+
     /// <summary>True for the 8-4-4-4-12 lowercase form that <see cref="Guid.ToString()"/> writes.</summary>
     public static bool IsCanonicalUuid(string? value) =>
         Guid.TryParseExact(value, "D", out var id) && id.ToString("D") == value;

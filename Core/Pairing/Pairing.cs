@@ -17,6 +17,10 @@ public interface IPairingStore
     void DeleteAttempt();
     string? LoadToken(string grantId);
     void SaveToken(string grantId, string token);
+
+    /// <summary>The pairing with its token, or null without either.</summary>
+    (PairedDevice Device, string Token)? LoadPaired()
+        => LoadPairing() is { } device && LoadToken(device.GrantId) is { } token ? (device, token) : null;
 }
 
 /// <summary>The paired phone and the certificate it was pinned to.</summary>

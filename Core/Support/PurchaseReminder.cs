@@ -10,7 +10,7 @@ public sealed class PurchaseReminder
     public static DateOnly Today(DateTimeOffset now) => DateOnly.FromDateTime(now.DateTime);
 
     /// <summary>Transfers counted on the last recorded day.</summary>
-    public int Count { get; private set; }
+    public int Count => _seen.Count;
 
     /// <summary>Counts <paramref name="id"/> unless it was seen already that day; a new day starts over.</summary>
     public void Record(Guid id, DateOnly day)
@@ -21,6 +21,5 @@ public sealed class PurchaseReminder
             _seen.Clear();
         }
         _seen.Add(id);
-        Count = _seen.Count;
     }
 }

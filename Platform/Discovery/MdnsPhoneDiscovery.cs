@@ -8,7 +8,7 @@ namespace ClipboardElrato.Platform.Discovery;
 /// <summary>DNS-SD browse for <c>_clipboard-elrato._tcp</c>.</summary>
 public sealed class MdnsPhoneDiscovery : IPhoneDiscovery
 {
-    private static readonly DomainName Service = new("_clipboard-elrato._tcp.local");
+    private static readonly DomainName Service = new(DiscoveryAdvertisement.ServiceType + ".local");
 
     /// <summary>Asks on every network interface, keeps every answer heard for <paramref name="duration"/>.</summary>
     public async Task<IReadOnlyList<AdvertisedPhone>> BrowseAsync(TimeSpan duration, CancellationToken cancellationToken = default)
@@ -18,7 +18,7 @@ public sealed class MdnsPhoneDiscovery : IPhoneDiscovery
         {
             using var mdns = new MulticastService();
             using var discovery = new ServiceDiscovery(mdns);
-            mdns.NetworkInterfaceDiscovered += (_, _) => discovery.QueryServiceInstances("_clipboard-elrato._tcp");
+            mdns.NetworkInterfaceDiscovered += (_, _) => discovery.QueryServiceInstances(DiscoveryAdvertisement.ServiceType);
             mdns.AnswerReceived += (_, answer) =>
             {
                 lock (heard)

@@ -1,5 +1,6 @@
 // The phone stand-in's DNS-SD advertisement (started with --advertise), as the phone app announces itself.
 using System.Net;
+using ClipboardElrato.Core.Discovery;
 using Makaretu.Dns;
 
 namespace ClipboardElrato.Phone;
@@ -10,7 +11,7 @@ public sealed partial class PhoneStandIn
     /// at 127.0.0.1 where it listens. Disposing stops it.</summary>
     public ServiceDiscovery Advertise()
     {
-        var profile = new ServiceProfile(DeviceId, "_clipboard-elrato._tcp", (ushort)Port, [IPAddress.Loopback]);
+        var profile = new ServiceProfile(DeviceId, DiscoveryAdvertisement.ServiceType, (ushort)Port, [IPAddress.Loopback]);
         profile.AddProperty("id", DeviceId);
         profile.AddProperty("fp", Fingerprint);
         var discovery = new ServiceDiscovery();

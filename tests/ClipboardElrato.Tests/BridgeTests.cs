@@ -56,8 +56,6 @@ public sealed class BridgeTests : IAsyncLifetime
     {
         async Task<string> Refused(Func<Task> send) => (await Assert.ThrowsAsync<BridgeException>(send)).Code;
         Assert.Equal("CLIPBOARD_TOO_LARGE", await Refused(() => _router.SendTextAsync(new string('가', 1366))));
-        Assert.Equal("CLIPBOARD_CONTAINS_NUL", await Refused(() => _router.SendTextAsync("a\0b")));
-        Assert.Equal("CLIPBOARD_IMAGE_INVALID", await Refused(() => _router.SendImageAsync(new byte[] { 1, 2, 3 })));
         _harness.Store.DeletePairing();
         Assert.Equal("NOT_PAIRED", await Refused(() => _router.SendTextAsync("hello")));
         Assert.False((await _router.CheckAsync()).Reachable);

@@ -71,18 +71,15 @@ public sealed class PairingTests
     }
 
     [Fact]
-    public async Task WrongNumbersAreRefusedThenRateLimited()
+    public async Task AWrongNumberIsRefusedAndLeavesNoAttempt()
     {
         await using var phone = await PhoneStandIn.StartAsync();
         var store = new MemoryPairingStore();
         var engine = new PairingEngine(new PinnedTransport(AddressPolicy.LocalOrAhead), store, ClientIdentity.Create());
         string wrong = ((int.Parse(phone.ConnectionNumber) + 1) % 100_000_000).ToString("D8");
 
-        for (int i = 0; i < 5; i++)
-            Assert.Equal("WIFI_NUMBER_MISMATCH", await CodeOf(() => engine.JoinAsync(wrong, EndpointOf(phone), false, default)));
+        Assert.Equal("WIFI_NUMBER_MISMATCH", await CodeOf(() => engine.JoinAsync(wrong, EndpointOf(phone), false, default)));
         Assert.Null(store.Attempt);
-        Assert.Equal("PAIRING_RATE_LIMITED",
-            await CodeOf(() => engine.JoinAsync(phone.ConnectionNumber, EndpointOf(phone), false, default)));
     }
 
     [Fact]

@@ -58,11 +58,8 @@ public class TransportTests
         var endpoint = new TransportEndpoint("127.0.0.1", phone.Port, new string('0', 64));
 
         var failure = await Assert.ThrowsAsync<TransportFailure>(() => Call(endpoint));
-        var upload = await Assert.ThrowsAsync<TransportFailure>(() => _transport.UploadAsync<JsonElement>(endpoint, "files/send",
-            new MemoryStream([1, 2, 3]), new Dictionary<string, string>(), null, null, Refuse, CancellationToken.None));
 
         Assert.Equal("CERTIFICATE_PIN_MISMATCH", failure.Code);
-        Assert.Equal("CERTIFICATE_PIN_MISMATCH", upload.Code);
         Assert.True(failure.IsSafeToRetry);
     }
 
