@@ -30,7 +30,8 @@ public enum BluetoothLinkState
     Authenticated = Ready,
 }
 
-public sealed record BluetoothLinkStatus(BluetoothLinkState State);
+/// <summary>The link's state, and what it showed of this PC's adapter (Unknown when it showed nothing).</summary>
+public sealed record BluetoothLinkStatus(BluetoothLinkState State, BleCentralAvailability Availability = BleCentralAvailability.Unknown);
 
 public enum BleCentralAvailability { Unknown, Available, Unsupported, PoweredOff, Unauthorized }
 

@@ -232,7 +232,7 @@ public sealed class ClipboardRouter : IAsyncDisposable
         if (transport != ClipboardTransport.Wifi)
         {
             BluetoothLinkStatus status = await _bluetooth.CheckAsync(token).ConfigureAwait(false);
-            return new LinkCheck(transport, status.State == BluetoothLinkState.Ready, status.State);
+            return new LinkCheck(transport, status.State == BluetoothLinkState.Ready, status.State, status.Availability);
         }
         return new LinkCheck(transport, await _lan.CheckDeviceAsync(token).ConfigureAwait(false));
     }

@@ -50,8 +50,8 @@ public sealed class BluetoothTests : IAsyncLifetime
     public async Task ChosenBluetoothChecksSendsAndReceives()
     {
         var check = await _router.CheckAsync();
-        Assert.Equal((ClipboardTransport.Bluetooth, true, BluetoothLinkState.Authenticated),
-            (check.Transport, check.Reachable, check.Bluetooth));
+        Assert.Equal((ClipboardTransport.Bluetooth, true, BluetoothLinkState.Authenticated, BleCentralAvailability.Available),
+            (check.Transport, check.Reachable, check.Bluetooth, check.Availability));
         Assert.Equal(SendDisposition.Delivered, await _router.SendTextAsync("over the air"));
         _harness.Phone.Run("lock");
         Assert.Equal(SendDisposition.Locked, await _router.SendImageAsync(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }));
