@@ -21,17 +21,11 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
         using var request = Request(endpoint, name, token);
         request.Content = JsonContent.Create(body ?? new { }, options: WireJson.Options);
         // One timeout for the answer's headers and its body.
-        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        limit.CancelAfter(CallTimeout);
-        try
+        return await WithinCallTimeAsync(endpoint, async limit =>
         {
-            using var response = await SendAsync(endpoint, request, null, refuse, limit.Token);
-            return await ReadAsync<T>(response, refuse, limit.Token);
-        }
-        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
-        {
-            throw Failure(exception, endpoint.Fingerprint);
-        }
+            using var response = await SendAsync(endpoint, request, refuse, limit);
+            return await ReadAsync<T>(response, refuse, limit);
+        }, cancellationToken);
     }
 
     public async Task<T> UploadAsync<T>(TransportEndpoint endpoint, string name, Stream content, IReadOnlyDictionary<string, string> headers,
@@ -41,7 +35,7 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
         request.Content = new ProgressContent(content, progress);
         foreach (var (key, value) in headers)
             request.Headers.TryAddWithoutValidation(key, value);
-        using var response = await SendAsync(endpoint, request, null, refuse, cancellationToken);
+        using var response = await SendAsync(endpoint, request, refuse, cancellationToken);
         return await ReadAsync<T>(response, refuse, cancellationToken);
     }
 
@@ -50,7 +44,24 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
     {
         using var request = Request(endpoint, name, token);
         request.Content = JsonContent.Create(body ?? new { }, options: WireJson.Options);
-        return await SendAsync(endpoint, request, CallTimeout, refuse, cancellationToken);
+        // The timeout bounds the wait for the answer's headers; the caller reads the body.
+        return await WithinCallTimeAsync(endpoint, limit => SendAsync(endpoint, request, refuse, limit), cancellationToken);
+    }
+
+    /// <summary>Runs <paramref name="work"/> within <see cref="CallTimeout"/>; running out is a TIMEOUT failure.</summary>
+    private static async Task<T> WithinCallTimeAsync<T>(TransportEndpoint endpoint, Func<CancellationToken, Task<T>> work,
+        CancellationToken cancellationToken)
+    {
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        limit.CancelAfter(CallTimeout);
+        try
+        {
+            return await work(limit.Token);
+        }
+        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw Failure(exception, endpoint.Fingerprint);
+        }
     }
 
     private HttpRequestMessage Request(TransportEndpoint endpoint, string name, string? token)
@@ -62,20 +73,16 @@ public sealed class PinnedTransport(AddressPolicy policy) : ITransport
         return request;
     }
 
-    /// <summary>Sends and returns a 2xx answer (headers read, body unread); an error answer becomes refuse(code, message).
-    /// <paramref name="timeout"/> bounds the wait for the answer's headers.</summary>
-    private async Task<HttpResponseMessage> SendAsync(TransportEndpoint endpoint, HttpRequestMessage request, TimeSpan? timeout,
+    /// <summary>Sends and returns a 2xx answer (headers read, body unread); an error answer becomes refuse(code, message).</summary>
+    private async Task<HttpResponseMessage> SendAsync(TransportEndpoint endpoint, HttpRequestMessage request,
         Func<string, string, Exception> refuse, CancellationToken cancellationToken)
     {
         string pin = CertificateFingerprint.Normalise(endpoint.Fingerprint);
         var client = _clients.GetOrAdd(pin, Client);
-        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        if (timeout is { } span)
-            limit.CancelAfter(span);
         HttpResponseMessage response;
         try
         {
-            response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token);
+            response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
