@@ -806,9 +806,12 @@ public sealed class ShellViewModel : Observable
         Raise(nameof(LanguageIsJapanese));
         Raise(nameof(BluetoothAdapterLabel));
         Raise(nameof(BluetoothLinkLabel));
+        Raise(nameof(DeviceNote));
+        Raise(nameof(TransferSummary));
         RaiseHeroState();
         RaiseDeviceState();
         RaisePairingState();
+        RaiseUpdate();
         Premium.RaiseAllText();
         PublishTrayState();
     }
