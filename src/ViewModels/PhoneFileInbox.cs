@@ -393,10 +393,10 @@ public sealed class PhoneFileInbox : Observable
             {
                 var name = Path.GetFileName(path);
                 SetSending(name);
-                Note = Text("폰으로 보내는 중 · {0} ({1})", name, SizeText(new FileInfo(path).Length));
-                var progress = StartProgress(new FileInfo(path).Length);
                 try
                 {
+                    Note = Text("폰으로 보내는 중 · {0} ({1})", name, SizeText(new FileInfo(path).Length));
+                    var progress = StartProgress(new FileInfo(path).Length);
                     var sent = await _files.SendAsync(path, progress, CancellationToken.None);
                     // After a Reset the rest of the batch is abandoned too, not only this file's
                     // note.

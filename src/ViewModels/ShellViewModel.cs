@@ -1511,7 +1511,7 @@ public sealed class ShellViewModel : Observable
         catch (PairingProtocolException exception)
         {
             completion = Classify(exception.Code);
-            if (completion == PairingOutcome.Abort)
+            if (completion == PairingOutcome.Abort && _progress.IsCurrent(generation))
                 _progress.Stop(Explain(exception.Code, exception.Message), true);
         }
         catch (TransportFailure)
@@ -1520,11 +1520,14 @@ public sealed class ShellViewModel : Observable
         }
         catch (Exception exception)
         {
-            LastFailure = exception.ToString();
-            _progress.Stop(Text("연결을 저장하지 못했습니다. {0}", exception.Message), true);
-            ReportHalt();
-            _binding = null;
-            RaisePairingState();
+            if (_progress.IsCurrent(generation))
+            {
+                LastFailure = exception.ToString();
+                _progress.Stop(Text("연결을 저장하지 못했습니다. {0}", exception.Message), true);
+                ReportHalt();
+                _binding = null;
+                RaisePairingState();
+            }
             return;
         }
 

@@ -42,8 +42,8 @@ public static class KoreanWords
                     builder.Append(word[position]);
                     // No joiner is added next to an existing one, so running this again on joined
                     // text adds nothing. This matters because the coercion can see text that is
-                    // already joined.
-                    if (hangul && position + 1 < word.Length
+                    // already joined. The two halves of a surrogate pair stay together.
+                    if (hangul && position + 1 < word.Length && !char.IsSurrogatePair(word[position], word[position + 1])
                         && word[position] != Joiner && word[position + 1] != Joiner)
                         builder.Append(Joiner);
                 }

@@ -126,10 +126,17 @@ public sealed class FileTests : IAsyncLifetime
         Assert.Empty(_inbox.Outgoing);
         Assert.Equal(6, OnPhone("two.txt").Length);
 
+        // A held file deleted before the yes is told, not thrown.
+        string[] held = [Make("held.txt", 1).Path, Make("gone.txt", 1).Path];
+        await _inbox.CopiedFilesAsync(held, true);
+        File.Delete(held[1]);
+        await _inbox.SendOutgoingAsync();
+        Assert.EndsWith("FILE_READ_FAILED", _inbox.Note);
+
         await _inbox.CopiedFilesAsync([Make("x.txt", 1).Path, Make("y.txt", 1).Path], true);
         _inbox.CancelOutgoing();
         Assert.Empty(_inbox.Outgoing);
-        Assert.Equal(3, Directory.GetFiles(_harness.Phone.Folder).Length);
+        Assert.Equal(4, Directory.GetFiles(_harness.Phone.Folder).Length);
 
         // Chosen from the panel; the same name again does not overwrite on the phone either.
         await _inbox.ChosenFilesAsync([small.Path], true);

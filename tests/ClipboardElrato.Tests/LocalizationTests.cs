@@ -113,6 +113,10 @@ public sealed class LocalizationTests
         Assert.Empty(bad);
     }
 
+    [Fact]
+    public void WordsAreJoinedButASurrogatePairIsNotSplit() =>
+        Assert.Equal("좋\u2060아\u2060😀 ok", ClipboardElrato.App.Views.KoreanWords.KeepTogether("좋아😀 ok"));
+
     /// Walks the view: bindings read the element's source; inside an ItemsControl, its items.
     static void Check(XElement element, Type source, List<string> bad)
     {
