@@ -7,7 +7,6 @@ using ClipboardElrato.App.Views;
 using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Transport;
 using ClipboardElrato.Platform.System;
-using WpfApplication = System.Windows.Application;
 
 namespace ClipboardElrato.App;
 

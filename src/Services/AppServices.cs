@@ -2,11 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
+using ClipboardElrato.Core.Bluetooth;
 using ClipboardElrato.Core.Bridge;
 using ClipboardElrato.Core.Discovery;
 using ClipboardElrato.Core.Pairing;
 using ClipboardElrato.Core.Support;
 using ClipboardElrato.Core.Transport;
+using ClipboardElrato.Platform.Bluetooth;
 using ClipboardElrato.Platform.Clipboard;
 using ClipboardElrato.Platform.Credentials;
 using ClipboardElrato.Platform.Discovery;
@@ -45,7 +48,7 @@ public sealed class AppServices : IDisposable
             // belong to a pairing.
             Store.ForgetOrphanedTokens();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
         Transport = new PinnedTransport(addressPolicy);
@@ -70,21 +73,21 @@ public sealed class AppServices : IDisposable
             Transport,
             Store,
             Discovery,
-            gateways: () => System.Linq.Enumerable.Select(Gateways.Current(), gateway => gateway.ToString()).ToList(),
+            gateways: () => Gateways.Current().Select(gateway => gateway.ToString()).ToList(),
             isLocalNetwork: host => Gateways.IsOnLocalNetwork(host));
         // With a storage directory, updates stage inside it, so a run with its own storage leaves
         // the real local-app-data folder untouched.
         Updates = updates ?? new AutomaticUpdate(
             storageDirectory is null
-                ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clipboard-elrato-updates")
-                : System.IO.Path.Combine(storageDirectory, "updates"),
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clipboard-elrato-updates")
+                : Path.Combine(storageDirectory, "updates"),
             AutomaticUpdate.CompiledPublisher,
             AutomaticUpdate.InstalledRoot());
         var lanLink = lan ?? new LanClipboardLink(Bridge);
-        var bluetoothLink = bluetooth ?? new BluetoothClipboardLink(new ClipboardElrato.Core.Bluetooth.BluetoothLink(
-            new ClipboardElrato.Platform.Bluetooth.WindowsBluetoothCentral(Bluetooth),
+        var bluetoothLink = bluetooth ?? new BluetoothClipboardLink(new BluetoothLink(
+            new WindowsBluetoothCentral(Bluetooth),
             Store,
-            new ClipboardElrato.Core.Bluetooth.BluetoothLinkOptions
+            new BluetoothLinkOptions
             {
                 Enabled = () => Settings.Transport is ClipboardTransport.Bluetooth or ClipboardTransport.Automatic,
             }));
@@ -108,30 +111,21 @@ public sealed class AppServices : IDisposable
     public PurchaseReminder Reminder { get; }
 
     /// <summary>Looks for a newer release. It changes nothing on its own.</summary>
-    public async System.Threading.Tasks.Task<UpdateResult> CheckForUpdateAsync(
-        System.Threading.CancellationToken cancellationToken = default)
+    public async Task<UpdateResult> CheckForUpdateAsync(CancellationToken cancellationToken = default)
     {
         // Redirects are off, so a reply pointing elsewhere cannot move the check to another host.
-        // The client is disposed in finally, even on timeout or cancellation.
-        HttpClient client = new(new SocketsHttpHandler { AllowAutoRedirect = false })
+        // The client is disposed even on timeout or cancellation.
+        using HttpClient client = new(new SocketsHttpHandler { AllowAutoRedirect = false })
         {
             Timeout = TimeSpan.FromSeconds(15),
         };
-        try
-        {
-            return await UpdateFeed.CheckAsync(UpdateAddress, AppVersion, client, cancellationToken);
-        }
-        finally
-        {
-            client.Dispose();
-        }
+        return await UpdateFeed.CheckAsync(UpdateAddress, AppVersion, client, cancellationToken);
     }
 
     /// <summary>Where this build looks for updates, as set when it was built.</summary>
     public static Uri? UpdateAddress => UpdateFeed.ConfiguredAddress(
         typeof(AppServices).Assembly
-            .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
-            .OfType<System.Reflection.AssemblyMetadataAttribute>()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == "UpdateFeedUrl")?.Value);
 
     /// <summary>The release number of this build.</summary>
@@ -171,7 +165,7 @@ public sealed class AppServices : IDisposable
     private static ClientIdentity LoadOrCreateIdentity(string? storageDirectory)
     {
         var directory = storageDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "clipboard-elrato");
-        System.IO.Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, "client-identity.txt");
         // Only the device id is stored. The device name is worked out again from the machine name
         // on every load.

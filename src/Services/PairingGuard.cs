@@ -86,7 +86,7 @@ public sealed class TransferEpochs
     /// <summary>닫혔거나 기기가 없으면 null 이다.</summary>
     public TransferScope? Begin(
         TransferKind kind,
-        ClipboardElrato.Core.Pairing.PairedDevice device,
+        PairedDevice device,
         CancellationToken outer = default)
     {
         lock (_lock)
@@ -113,20 +113,19 @@ public sealed class TransferEpochs
         }
     }
 
-    public bool IsCurrent(TransferTicket ticket, ClipboardElrato.Core.Pairing.PairedDevice device)
+    public bool IsCurrent(TransferTicket ticket, PairedDevice device)
     {
         lock (_lock)
         {
             // Every kind must still match the pairing epoch and the device stamp.
             if (_closed || ticket.PairingEpoch != _pairing || !ticket.Pairing.Matches(device)) return false;
-            bool directionCurrent = ticket.Kind switch
+            return ticket.Kind switch
             {
                 TransferKind.AutomaticSend => ticket.DirectionEpoch == _automaticSend,
                 TransferKind.AutomaticReceive => ticket.DirectionEpoch == _automaticReceiveEpoch,
                 TransferKind.Check => ticket.RouteEpoch == _route,
                 _ => true,
             };
-            return directionCurrent;
         }
     }
 

@@ -61,7 +61,7 @@ public sealed class AutomaticUpdate
     /// <summary>The publisher this build trusts. Absent on a development build, so nothing here installs.</summary>
     public static string? CompiledPublisher =>
         typeof(AutomaticUpdate).Assembly
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == "UpdatePublisher")?.Value is { Length: > 0 } value
             ? value
             : null;

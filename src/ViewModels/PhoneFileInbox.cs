@@ -70,7 +70,7 @@ public sealed class PhoneFileInbox : Observable
             SendOutgoingAsync,
             () => _outgoing.Count > 0 && _sending == null);
         CancelOutgoingCommand = new RelayCommand(CancelOutgoing, () => _outgoing.Count > 0);
-        OpenFolderCommand = new RelayCommand(() => OpenFolder?.Invoke(SaveFolder, _lastSaved), null);
+        OpenFolderCommand = new RelayCommand(() => OpenFolder?.Invoke(SaveFolder, _lastSaved));
     }
 
     public string SaveFolder

@@ -16,7 +16,7 @@ public sealed class PremiumViewModel : Observable
         _open = open ?? throw new ArgumentNullException(nameof(open));
         // The language is read at click time, so switching language later sends the user to that
         // language's page.
-        OpenPurchasePageCommand = new RelayCommand(() => _open(PurchasePage.Url(Strings.Instance.Resolved)), null);
+        OpenPurchasePageCommand = new RelayCommand(() => _open(PurchasePage.Url(Strings.Instance.Resolved)));
     }
 
     /// Null until the phone is paired, asks, and answers.
@@ -83,11 +83,11 @@ public static class ProductPage
     /// <summary>
     /// Every language keeps the #connections anchor; English gets the bare product path before it.
     /// </summary>
-    public static Uri Guide(ClipboardElrato.Platform.System.AppLanguage language) =>
+    public static Uri Guide(AppLanguage language) =>
         new("https://product.example/clipboarditda/" + language switch
         {
-            ClipboardElrato.Platform.System.AppLanguage.Korean => "ko/",
-            ClipboardElrato.Platform.System.AppLanguage.Japanese => "ja/",
+            AppLanguage.Korean => "ko/",
+            AppLanguage.Japanese => "ja/",
             _ => "",
         } + "#connections");
 }

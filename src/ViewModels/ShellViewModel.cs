@@ -44,7 +44,7 @@ public sealed class ShellViewModel : Observable
     private static SolidColorBrush Freeze(string hex)
     {
         var brush = new SolidColorBrush(
-            (Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+            (Color)ColorConverter.ConvertFromString(hex));
         brush.Freeze();
         return brush;
     }
@@ -429,7 +429,7 @@ public sealed class ShellViewModel : Observable
     /// Keeps <see cref="LinkLabel"/> true for the path in use. Only a gateway
     /// that answers as this phone counts as the phone's own hotspot.
     /// </summary>
-    private async Task UpdatePathAsync(ClipboardElrato.Platform.System.ClipboardTransport transport, CancellationToken cancellationToken)
+    private async Task UpdatePathAsync(ClipboardTransport transport, CancellationToken cancellationToken)
     {
         string? host = CurrentDevice?.Host;
         var gateways = _services.Gateways.Current();
@@ -441,7 +441,7 @@ public sealed class ShellViewModel : Observable
 
         try
         {
-            _path = await ClipboardElrato.Platform.System.NetworkPaths.ClassifyAsync(
+            _path = await NetworkPaths.ClassifyAsync(
                 transport,
                 host,
                 gateways,
@@ -465,7 +465,7 @@ public sealed class ShellViewModel : Observable
         : NoPhone ? Text("연결 없음")
         : Text("확인 중");
 
-    public System.Windows.Media.Brush StatusBrush =>
+    public Brush StatusBrush =>
         IsConnected ? SuccessBrush
         : _connection == ConnectionState.Disconnected || NoPhone ? ErrorBrush
         : WarningBrush;
@@ -580,8 +580,8 @@ public sealed class ShellViewModel : Observable
     public string PhoneApprovalLabel => PhoneApproved ? Text("휴대폰 승인") : Text("휴대폰 대기");
     public string ClientApprovalLabel => ClientApproved ? Text("PC 승인") : Text("PC 대기");
 
-    public System.Windows.Media.Brush PhoneApprovalBrush => PhoneApproved ? SuccessBrush : WarningBrush;
-    public System.Windows.Media.Brush ClientApprovalBrush => ClientApproved ? SuccessBrush : WarningBrush;
+    public Brush PhoneApprovalBrush => PhoneApproved ? SuccessBrush : WarningBrush;
+    public Brush ClientApprovalBrush => ClientApproved ? SuccessBrush : WarningBrush;
 
     public bool AutoReceive
     {
@@ -860,7 +860,7 @@ public sealed class ShellViewModel : Observable
             try
             {
                 if (value)
-                    _services.Startup.Enable(Environment.ProcessPath ?? string.Empty, "--startup");
+                    _services.Startup.Enable(Environment.ProcessPath ?? string.Empty, App.StartupArgument);
                 else
                     _services.Startup.Disable();
             }
@@ -1339,7 +1339,7 @@ public sealed class ShellViewModel : Observable
 
             // Only a Bluetooth check carries an adapter report; Unknown is ignored so it never
             // overwrites a real answer from an earlier check.
-            if (found.Transport == ClipboardElrato.Platform.System.ClipboardTransport.Bluetooth
+            if (found.Transport == ClipboardTransport.Bluetooth
                 && found.Availability != BleCentralAvailability.Unknown)
             {
                 _bluetoothReport = found.Availability;
