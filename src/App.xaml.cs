@@ -13,7 +13,7 @@ namespace ClipboardElrato.App;
 /// <summary>
 /// 시스템 트레이에 사는 앱. 화면으로 점령하지 않고 트레이와 우리가 그리는 패널로 동작한다.
 /// </summary>
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     /// <summary>시작 프로그램으로 실행됐음을 나타낸다. 시작과 함께 창을 띄우지 않는 데 쓴다.</summary>
     public const string StartupArgument = "--startup";

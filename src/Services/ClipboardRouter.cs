@@ -297,7 +297,6 @@ public sealed class ClipboardRouter : IAsyncDisposable
     private void ProbeWiFiIfDue()
     {
         if (Volatile.Read(ref _disposed) != 0 || Chosen() != ClipboardTransport.Automatic) return;
-        Task probe;
         using (_automatic.EnterScope())
         {
             DateTimeOffset now = _time.GetUtcNow();
@@ -312,7 +311,7 @@ public sealed class ClipboardRouter : IAsyncDisposable
         }
         // The probe is started outside the lock. Setting _probing first keeps a second caller from
         // starting another probe in the meantime.
-        probe = ProbeWiFiAsync();
+        var probe = ProbeWiFiAsync();
         // This is assigned after the start, so a probe that finishes at once still leaves its task
         // here for PendingWiFiCheck.
         using (_automatic.EnterScope()) _probe = probe;
@@ -372,7 +371,7 @@ public sealed class ClipboardRouter : IAsyncDisposable
     {
         // A choice delegate that throws counts as a manual Wi-Fi choice, which also stops probing
         // and automatic switching.
-        try { return _chosen.Invoke(); }
+        try { return _chosen(); }
         catch (Exception) { return ClipboardTransport.Wifi; }
     }
 

@@ -1098,8 +1098,7 @@ public sealed class ShellViewModel : Observable
     private string TransferWords(bool sent, bool image, string detail)
     {
         string kind = image ? Text("이미지") : Text("텍스트");
-        bool bluetooth = IsBluetoothChosen;
-        return (sent, bluetooth) switch
+        return (sent, IsBluetoothChosen) switch
         {
             (true, false) => Text("{0} · Wi-Fi로 보냈습니다{1}", kind, detail),
             (true, true) => Text("{0} · Bluetooth로 보냈습니다{1}", kind, detail),

@@ -81,5 +81,5 @@ public partial class FlyoutWindow : Window
     /// <summary>이 창에서 앱을 끝낸다.</summary>
     /// <param name="sender">보낸 이.</param>
     /// <param name="e">이벤트 정보.</param>
-    private void OnQuit(object sender, RoutedEventArgs e) => System.Windows.Application.Current.Shutdown();
+    private void OnQuit(object sender, RoutedEventArgs e) => Application.Current.Shutdown();
 }

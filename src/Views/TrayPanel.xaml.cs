@@ -91,5 +91,5 @@ public partial class TrayPanel : Window
     /// <summary>이 화면에서 앱을 끝낸다.</summary>
     /// <param name="sender">보낸 이.</param>
     /// <param name="e">이벤트 정보.</param>
-    private void OnQuit(object sender, RoutedEventArgs e) => System.Windows.Application.Current.Shutdown();
+    private void OnQuit(object sender, RoutedEventArgs e) => Application.Current.Shutdown();
 }
