@@ -395,8 +395,9 @@ public sealed class PhoneFileInbox : Observable
                 SetSending(name);
                 try
                 {
-                    Note = Text("폰으로 보내는 중 · {0} ({1})", name, SizeText(new FileInfo(path).Length));
-                    var progress = StartProgress(new FileInfo(path).Length);
+                    var length = new FileInfo(path).Length;
+                    Note = Text("폰으로 보내는 중 · {0} ({1})", name, SizeText(length));
+                    var progress = StartProgress(length);
                     var sent = await _files.SendAsync(path, progress, CancellationToken.None);
                     // After a Reset the rest of the batch is abandoned too, not only this file's
                     // note.
